@@ -442,6 +442,159 @@ namespace ZenviNo
 
         }
         /// <summary>
+        /// 生成辐条：从 angleStart 起每隔 angleStep 度（小于 angleEnd）一个旋转矩形，中心在圆上，
+        /// 长轴沿半径方向，半长 hv_Length，半宽 hv_Width/2；hv_Number 为个数，hv_Info 为各角度
+        /// </summary>
+        private void GenSpoke(out HObject ho_Spokes, HTuple hv_Row, HTuple hv_Column, HTuple hv_Radius, HTuple hv_Length, HTuple hv_Width,
+            HTuple hv_AngleStart, HTuple hv_AngleEnd, HTuple hv_AngleStep, out HTuple hv_Number, out HTuple hv_Info)
+        {
+            HOperatorSet.GenEmptyObj(out ho_Spokes);
+            hv_Info = new HTuple();
+            for (double angle = hv_AngleStart.D; angle < hv_AngleEnd.D; angle += hv_AngleStep.D)
+            {
+                double phi = angle * Math.PI / 180;
+                HOperatorSet.GenRectangle2(out HObject ho_Rectangle, hv_Row - hv_Radius * Math.Sin(phi), hv_Column + hv_Radius * Math.Cos(phi),
+                    phi, hv_Length, hv_Width / 2.0);
+                HOperatorSet.ConcatObj(ho_Spokes, ho_Rectangle, out HObject ho_SpokesAll);
+                ho_Spokes.Dispose();
+                ho_Rectangle.Dispose();
+                ho_Spokes = ho_SpokesAll;
+                hv_Info = hv_Info.TupleConcat(angle);
+            }
+            HOperatorSet.CountObj(ho_Spokes, out hv_Number);
+        }
+
+        /// <summary>
+        /// 边缘检测：内孔为 thremin..thremax 的最大填充区域，外圆在内圆外 Pacear 像素内找
+        /// Pthremin..Pthremax 的最大区域；两圆均用亚像素边缘拟合，沿辐条测量环宽。
+        /// results[0] 为内圆、圆心距与环宽，results[1] 为外圆与圆心距；找不到外圆时只有 results[0]
+        /// </summary>
+        internal List<Result> Inspection3(HImage ho_Image, double angleStart, double angleEnd, double angleStep, double ratio)
+        {
+            List<Result> circleResults = new List<Result>();
+            Result inner = new Result();
+            inner._lstRingWidth = new List<double>();
+            inner._lstStartX = new List<double>();
+            inner._lstStartY = new List<double>();
+            inner._lstEndX = new List<double>();
+            inner._lstEndY = new List<double>();
+            HObject ho_Region, ho_ConnectedRegions, ho_SelectedRegions, ho_InnerRegion, ho_InnerCircle, ho_SearchCircle;
+            HObject ho_SearchRing, ho_ImageReduced, ho_OuterRegion, ho_OuterFill, ho_OuterConvex, ho_Ring;
+            HObject ho_Spokes, ho_SpokeRects, ho_Spoke, ho_Skeleton, ho_Crossing, ho_InnerXld, ho_OuterXld, ho_InnerCross, ho_OuterCross;
+            HTuple hv_InnerRow, hv_InnerColumn, hv_InnerRadius, hv_Number, hv_Info, hv_Count;
+            HTuple hv_i = new HTuple();
+            try
+            {
+                //内孔：最大的阈值区域，填充后沿边界拟合
+                HOperatorSet.Threshold(ho_Image, out ho_Region, thremin, thremax);
+                HOperatorSet.Connection(ho_Region, out ho_ConnectedRegions);
+                HOperatorSet.SelectShapeStd(ho_ConnectedRegions, out ho_SelectedRegions, "max_area", 100);
+                HOperatorSet.FillUp(ho_SelectedRegions, out ho_InnerRegion);
+                FitBorderCircle(ho_Image, ho_InnerRegion, out ho_InnerXld, out hv_InnerRow, out hv_InnerColumn, out hv_InnerRadius);
+                HOperatorSet.GenCrossContourXld(out ho_InnerCross, hv_InnerRow, hv_InnerColumn, 36, 0.785398);
+                inner.innerCircleX = hv_InnerColumn[0].D * ratio;
+                inner.innerCircleY = hv_InnerRow[0].D * ratio;
+                inner.innerCircleRadius = hv_InnerRadius[0].D * ratio;
+                circleResults.Add(inner);
+
+                //外圆：内圆外 Pacear 像素的环带内最大的阈值区域，连同内孔填充后取凸包
+                HOperatorSet.GenCircle(out ho_InnerCircle, hv_InnerRow, hv_InnerColumn, hv_InnerRadius);
+                HOperatorSet.GenCircle(out ho_SearchCircle, hv_InnerRow, hv_InnerColumn, hv_InnerRadius + Pacear);
+                HOperatorSet.Difference(ho_SearchCircle, ho_InnerCircle, out ho_SearchRing);
+                HOperatorSet.ReduceDomain(ho_Image, ho_SearchRing, out ho_ImageReduced);
+                HOperatorSet.Threshold(ho_ImageReduced, out ho_Region, Pthremin, Pthremax);
+                HOperatorSet.Connection(ho_Region, out ho_ConnectedRegions);
+                HOperatorSet.SelectShapeStd(ho_ConnectedRegions, out ho_OuterRegion, "max_area", 100);
+                HOperatorSet.CountObj(ho_OuterRegion, out hv_Count);
+                if (hv_Count.I == 0)
+                    return circleResults;
+                HOperatorSet.FillUp(ho_OuterRegion, out ho_OuterFill);
+                HOperatorSet.ShapeTrans(ho_OuterFill, out ho_OuterConvex, "convex");
+                FitBorderCircle(ho_Image, ho_OuterConvex, out ho_OuterXld, out HTuple hv_OuterRow, out HTuple hv_OuterColumn, out HTuple hv_OuterRadius);
+                HOperatorSet.GenCrossContourXld(out ho_OuterCross, hv_OuterRow, hv_OuterColumn, 36, 0.785398);
+                HOperatorSet.DistancePp(hv_InnerRow, hv_InnerColumn, hv_OuterRow, hv_OuterColumn, out HTuple hv_Distance);
+                inner.circleCenterDist = hv_Distance[0].D * ratio;
+                Result outer = new Result();
+                outer.outterCircleX = hv_OuterColumn[0].D * ratio;
+                outer.outterCircleY = hv_OuterRow[0].D * ratio;
+                outer.outterCircleRadius = hv_OuterRadius[0].D * ratio;
+                outer.circleCenterDist = inner.circleCenterDist;
+                circleResults.Add(outer);
+
+                //环宽：辐条中心线与两圆之间环带的交线长度，起点为靠近圆心的一端
+                HOperatorSet.Difference(ho_OuterConvex, ho_InnerRegion, out ho_Ring);
+                HTuple centerRow = (hv_InnerRow + hv_OuterRow) / 2;
+                HTuple centerColumn = (hv_InnerColumn + hv_OuterColumn) / 2;
+                GenSpoke(out ho_Spokes, centerRow, centerColumn, (hv_InnerRadius + hv_OuterRadius) / 2, hv_OuterRadius - hv_InnerRadius, 2,
+                    angleStart, angleEnd, angleStep, out hv_Number, out hv_Info);
+                HOperatorSet.ShapeTrans(ho_Spokes, out ho_SpokeRects, "rectangle2");
+                for (hv_i = 1; hv_i.Continue(hv_Number, 1); hv_i = hv_i.TupleAdd(1))
+                {
+                    HOperatorSet.SelectObj(ho_SpokeRects, out ho_Spoke, hv_i);
+                    HOperatorSet.Skeleton(ho_Spoke, out ho_Skeleton);
+                    HOperatorSet.Intersection(ho_Skeleton, ho_Ring, out ho_Crossing);
+                    HOperatorSet.SmallestRectangle2(ho_Crossing, out _, out _, out _, out HTuple hv_Length1, out _);
+                    HOperatorSet.GetRegionPoints(ho_Crossing, out HTuple hv_Rows, out HTuple hv_Columns);
+                    if (hv_Rows.TupleLength() == 0)
+                        continue;
+                    int first = 0, last = hv_Rows.TupleLength() - 1;
+                    HOperatorSet.DistancePp(centerRow, centerColumn, hv_Rows.TupleSelect(first), hv_Columns.TupleSelect(first), out HTuple hv_Distance1);
+                    HOperatorSet.DistancePp(centerRow, centerColumn, hv_Rows.TupleSelect(last), hv_Columns.TupleSelect(last), out HTuple hv_Distance2);
+                    if (hv_Distance1.D > hv_Distance2.D)
+                    {
+                        first = last;
+                        last = 0;
+                    }
+                    inner._lstRingWidth.Add(hv_Length1[0].D * 2 * ratio);
+                    inner._lstStartX.Add(hv_Columns[first].D * ratio);
+                    inner._lstStartY.Add(hv_Rows[first].D * ratio);
+                    inner._lstEndX.Add(hv_Columns[last].D * ratio);
+                    inner._lstEndY.Add(hv_Rows[last].D * ratio);
+                }
+
+                // Drawing happens only while the CircleAOI dialog is shown.
+                if (UI_CircleAOI.Instance.Visible)
+                {
+                    UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_InnerXld, "green");
+                    UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_InnerCross, "green");
+                    UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_OuterXld, "blue");
+                    UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_OuterCross, "blue");
+                    UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_Ring, "yellow");
+                }
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    UI_CircleAOI.Instance.Checkresult.Text = "检测错误，请检查参数设置！";
+                }
+                catch
+                {
+                    Log.SaveError(ex);
+                }
+                Log.SaveError(ex);
+            }
+            return circleResults;
+        }
+
+        /// <summary>
+        /// 在区域边界 ±3.5 像素的带内取 Canny 亚像素边缘，用最长的轮廓拟合圆
+        /// </summary>
+        private void FitBorderCircle(HObject ho_Image, HObject ho_Region, out HObject ho_Circle, out HTuple hv_Row, out HTuple hv_Column, out HTuple hv_Radius)
+        {
+            HOperatorSet.ErosionCircle(ho_Region, out HObject ho_RegionErosion, 3.5);
+            HOperatorSet.DilationCircle(ho_Region, out HObject ho_RegionDilation, 3.5);
+            HOperatorSet.Difference(ho_RegionDilation, ho_RegionErosion, out HObject ho_Band);
+            HOperatorSet.ReduceDomain(ho_Image, ho_Band, out HObject ho_ImageReduced);
+            HOperatorSet.EdgesSubPix(ho_ImageReduced, out HObject ho_Edges, "canny", 2, 20, 40);
+            HOperatorSet.LengthXld(ho_Edges, out HTuple hv_Length);
+            HOperatorSet.TupleMax(hv_Length, out HTuple hv_Max);
+            HOperatorSet.SelectShapeXld(ho_Edges, out HObject ho_SelectedXLD, "contlength", "and", hv_Max - 1, 99999);
+            HOperatorSet.FitCircleContourXld(ho_SelectedXLD, "algebraic", -1, 0, 0, 3, 2, out hv_Row, out hv_Column, out hv_Radius,
+                out _, out _, out _);
+            HOperatorSet.GenCircleContourXld(out ho_Circle, hv_Row, hv_Column, hv_Radius, 0, 6.28318, "positive", 1);
+        }
+        /// <summary>
         /// 检测缺胶
         /// </summary>
         /// <param name="img"></param>

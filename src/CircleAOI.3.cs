@@ -310,8 +310,8 @@ namespace ZenviNo
 
                 if (showXld)
                 {
-                    base.AddOutPutParam("外圆轮廓", DataType.发送图片Region1.ToString(), debugImg);
-                    base.AddOutPutParam("内圆轮廓", DataType.发送图片Region2.ToString(), debugpieN);
+                    base.AddOutPutParam("内圆轮廓", DataType.发送图片Region1.ToString(), debugImg);
+                    base.AddOutPutParam("外圆轮廓", DataType.发送图片Region2.ToString(), debugpieN);
                 }
                 Painrgb(debugImg, 0, 255, 0);//内圆改为绿色
                 Painrgb(debugpieN, 0, 0, 255);//外圆改为蓝色
@@ -338,6 +338,78 @@ namespace ZenviNo
             }
             // On failure the result is returned with whatever values it had before the error, not
             // with measured ones.
+            return result;
+        }
+
+        /// <summary>
+        /// 中心孔位置一致性（关联）：内外圆取自 Getdata 读入的两个“圆形测量”工具的结果
+        /// </summary>
+        internal Result Inspection4exa(HImage ho_Image, double ratio)
+        {
+            Result result = new Result();
+            base.DelectOutput();
+            try
+            {
+                HTuple hv_Var;
+                HObject ho_Contours, ho_ContourCirO;
+                HOperatorSet.DistancePp(intcirclerow, intcirclecol, outcirclerow, outcirclecol, out hv_Var);
+                ccircledistance = hv_Var * ratio;
+                BMdila = intcircleradiu * ratio * 2;
+                PGdila = outcircleradiu * ratio * 2;
+                BMPGdis = ccircledistance;
+                HOperatorSet.GenCrossContourXld(out ho_Contours, intcirclerow, intcirclecol, 36, 0.785398);
+                HOperatorSet.GenCrossContourXld(out ho_ContourCirO, outcirclerow, outcirclecol, 36, 0.785398);
+                //显示部分
+                if (UI_CircleAOI.Instance.Visible)
+                {
+                    if (unitCell.jobName == Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).jobName && Showcircleo)
+                    {
+                        UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_Contours, "blue");
+                        UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_ContourCirO, "green");
+                    }
+                    UI_CircleAOI.Instance.cNumeric7.Value = Math.Round(BMPGdis / 1000, 5).ToString();
+                    UI_CircleAOI.Instance.cNumeric10.Value = Math.Round(PGdila / 1000, 5).ToString();
+                    UI_CircleAOI.Instance.cNumeric12.Value = Math.Round(BMdila / 1000, 5).ToString();
+                }
+                if (Solution.starfrom && !Operatoolrun && Showcircleo)
+                {
+                    GetImageWindowControl().hwc_imageWindow.DispObj(ho_Contours, "blue");
+                    GetImageWindowControl().hwc_imageWindow.DispObj(ho_ContourCirO, "green");
+                }
+
+                AddOutPutParam("同心距", DataType.Float.ToString(), Math.Round(BMPGdis / 1000, 5));
+                AddOutPutParam("外圆孔径", DataType.Float.ToString(), Math.Round(PGdila / 1000, 5));
+                AddOutPutParam("内圆孔径", DataType.Float.ToString(), Math.Round(BMdila / 1000, 5));
+                AddOutPutParam("显示圆心距", DataType.String.ToString(), "100;0;green;20;同心距：" + Math.Round(BMPGdis / 1000, 5) + "mm");
+                AddOutPutParam("显示外圆孔径", DataType.String.ToString(), "120;0;green;20;外圆孔径：" + Math.Round(PGdila / 1000, 5) + "mm");
+                AddOutPutParam("显示内圆孔径", DataType.String.ToString(), "140;0;green;20;内圆孔径：" + Math.Round(BMdila / 1000, 5) + "mm");
+
+                //返回的结果，两圆心都有效时才填写
+                if (intcirclerow > 0 && outcirclerow > 0 && intcirclecol > 0 && outcirclecol > 0)
+                {
+                    result.circleCenterDist = ccircledistance;
+                    result.innerCircular = intcirclecirus;
+                    result.innerCircleX = intcirclecol * ratio;
+                    result.innerCircleY = intcirclerow * ratio;
+                    result.innerCircleRadius = intcircleradiu * ratio;
+                    result.outterCircular = outcirclecirus;
+                    result.outterCircleX = outcirclecol * ratio;
+                    result.outterCircleY = outcirclerow * ratio;
+                    result.outterCircleRadius = outcircleradiu * ratio;
+                }
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    UI_CircleAOI.Instance.Checkresult.Text = "检测错误，请检查参数设置！";
+                }
+                catch
+                {
+                    Log.SaveError(ex);
+                }
+                Log.SaveError(ex);
+            }
             return result;
         }
 

@@ -63,7 +63,7 @@ namespace ZenviNo
                 // The full image is cloned for annotation before the domain is reduced, so the
                 // result image keeps the whole frame.
                 ResultImage = Image.Clone();
-                if (searchRegionType != RegionType.NoneRoi)
+                if (searchRegionType != RegionType.Null)
                 {
                     Image = Image.ReduceDomain((HRegion)SearchRegion);
                 }
@@ -96,7 +96,7 @@ namespace ZenviNo
                     switch (Checktype)
                     {
                         case Inspectiontype.Inspection1:                                                          //检测方式1
-                            commonResult.Circleresult = Inspection1(Image, Startangle, Endangle, Stepangle, Scalepix);
+                            commonResult.Circleresult = Inspection2(Image, Startangle, Endangle, Stepangle, Scalepix);
                             commonResult.Circleresults.Add(commonResult.Circleresult);
 
                             // Measurements are converted only when a radius above zero was found;
@@ -138,7 +138,7 @@ namespace ZenviNo
                             break;
                         case Inspectiontype.Inspection4:
                             if (Selfexam)
-                                commonResult.Circleresult = Inspection6(Image, Scalepix);
+                                commonResult.Circleresult = Inspection4(Image, Scalepix);
                             else
                                 commonResult.Circleresult = Inspection4exa(Image, Scalepix);
 
@@ -223,6 +223,53 @@ namespace ZenviNo
                 Log.SaveError(error);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// 按检测方式判定各项数值（与上下限同为 um），写入 CheckMessage/CheckState，不合格项进入 L_resultList
+        /// </summary>
+        private void Checkresult()
+        {
+            L_resultList.Clear();
+            switch (Checktype)
+            {
+                case Inspectiontype.Inspection1:
+                    Result res = commonResult.Circleresult;
+                    foreach (double width in res._lstRingWidth)
+                        CheckItem("胶宽", width, Colloidminwith <= width && width <= Colloidmaxwith);
+                    CheckItem("外圆孔径", 2 * res.outterCircleRadius, Colloidmixdia <= 2 * res.outterCircleRadius && 2 * res.outterCircleRadius <= Colloidmaxdia);
+                    CheckItem("同心距", res.circleCenterDist, res.circleCenterDist <= CcLmaxdistance);
+                    break;
+                case Inspectiontype.Inspection3:
+                    if (commonResult.Circleresults.Count == 0)
+                        break;
+                    double diameter = 2 * commonResult.Circleresults[0].innerCircleRadius, distance = commonResult.Circleresults[0].circleCenterDist;
+                    CheckItem("内圆孔径", diameter, ciloi2mind <= diameter && diameter <= ciloi2maxd);
+                    CheckItem("同心距", distance, ciloi2cmindis <= distance && distance <= ciloi2cmaxdis);
+                    break;
+                case Inspectiontype.Inspection4:
+                    CheckItem("内圆孔径", BMdila, BMmindila <= BMdila && BMdila <= BMmaxdila);
+                    CheckItem("外圆孔径", PGdila, PGmindila <= PGdila && PGdila <= PGmaxdila);
+                    CheckItem("同心距", BMPGdis, BMPGdis <= PGBMdis);
+                    CheckItem("脏污", starvedbool4 ? "无" : "有", starvedbool4);
+                    break;
+                case Inspectiontype.Inspection5:
+                    CheckItem("内圆孔径", intcirclemeandis, intcmindis <= intcirclemeandis && intcirclemeandis <= intcmaxdis);
+                    CheckItem("外圆孔径", outcirclemeandis, outcmindis <= outcirclemeandis && outcirclemeandis <= outcmaxdis);
+                    CheckItem("同心距", ccircledistance5, ccircledistance5 <= distancecc);
+                    CheckItem("内圆圆度", intcirclecirus, intcirclecirus >= intmaxcirclu);
+                    CheckItem("脏污", starvedbool5 ? "无" : "有", starvedbool5);
+                    break;
+            }
+        }
+
+        private void CheckItem(string name, object value, bool pass)
+        {
+            string line = name + "：" + (value is double number ? Math.Round(number, 3) : value);
+            CheckMessage.Add(line);
+            CheckState.Add(pass ? "OK" : "NG");
+            if (!pass)
+                L_resultList.Add(line);
         }
 
         internal void SaveImg(bool Runstate)

@@ -501,19 +501,18 @@ namespace ZenviNo
                 if ((incirclename != null) && (Checktype == Inspectiontype.Inspection4) && !Selfexam)
                 {
                     object sender = new object();
-                    // The ".圆心X" output is stored in the row field and ".圆心Y" in the column field,
-                    // following the comments on the lines.
+                    // The ".圆心X" output is the column and ".圆心Y" the row (Y is the image row).
                     sender = unitCell.GeOutPutParamByName(incirclename + ".圆心X", DataType.Double);
                     if (sender == null)
                         return false;
                     else
-                        intcirclerow = (double)sender; //内圆圆心Y
+                        intcirclecol = (double)sender; //内圆圆心X
                     object sender1 = new object();
                     sender1 = unitCell.GeOutPutParamByName(incirclename + ".圆心Y", DataType.Double);
                     if (sender1 == null)
                         return false;
                     else
-                        intcirclecol = (double)sender1; //内圆圆心X
+                        intcirclerow = (double)sender1; //内圆圆心Y
                     object sender2 = new object();
                     sender2 = unitCell.GeOutPutParamByName(incirclename + ".半径", DataType.Double);
                     if (sender2 == null)
@@ -554,13 +553,13 @@ namespace ZenviNo
                     if (sender == null)
                         return false;
                     else
-                        outcirclerow = (double)sender; //外圆圆心Y
+                        outcirclecol = (double)sender; //外圆圆心X
                     object sender1 = new object();
                     sender1 = unitCell.GeOutPutParamByName(outcirclename + ".圆心Y", DataType.Double);
                     if (sender1 == null)
                         return false;
                     else
-                        outcirclecol = (double)sender1; //外圆圆心X
+                        outcirclerow = (double)sender1; //外圆圆心Y
                     object sender2 = new object();
                     sender2 = unitCell.GeOutPutParamByName(outcirclename + ".半径", DataType.Double);
                     if (sender2 == null)
