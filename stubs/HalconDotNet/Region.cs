@@ -9,15 +9,13 @@ namespace HalconDotNet
 {
     public static partial class HOperatorSet
     {
-        /// <summary>8-connected components, ordered by their first run.</summary>
-        public static void Connection(HObject region, out HObject connectedRegions) => connectedRegions = new HObject(RA.Of(region).SelectMany(RA.Components).ToList());
+        // 8-connected components, ordered by their first run.
+        public static void Connection(HObject region, out HObject connectedRegions) => connectedRegions = new HObject(RA.Of(region).SelectMany(g => RA.Components(g, 1)).ToList());
 
-        /// <summary>Features "area" and "contlength", combined by "and" or "or".</summary>
+        // Features "area" and "contlength", combined by "and" or "or".
         public static void SelectShape(HObject regions, out HObject selectedRegions, HTuple features, HTuple operation, HTuple min, HTuple max)
         {
-            var f = features.V.Select(x => x.ToString()).ToArray();
-            double[] lo = min.DArr, hi = max.DArr;
-            string op = operation.S;
+            var f = features.V.Select(x => x.ToString()).ToArray(); double[] lo = min.DArr, hi = max.DArr; string op = operation.S;
             if (f.Length == 0 || lo.Length != f.Length || hi.Length != f.Length || f.Any(x => x != "area" && x != "contlength") || op != "and" && op != "or")
                 throw new HOperatorException("SelectShape: unsupported features or operation");
             bool Ok(Rgn g, int i) { double v = f[i] == "area" ? g.Area : RA.Length(RA.Border(g)); return v >= lo[i] && v <= hi[i]; }
@@ -25,7 +23,7 @@ namespace HalconDotNet
             selectedRegions = new HObject(RA.Of(regions).Where(g => op == "and" ? idx.All(i => Ok(g, i)) : idx.Any(i => Ok(g, i))).ToList());
         }
 
-        /// <summary>"max_area": the regions of at least percent % of the largest area.</summary>
+        // "max_area": the regions of at least percent % of the largest area.
         public static void SelectShapeStd(HObject regions, out HObject selectedRegions, HTuple shape, HTuple percent)
         {
             if (shape.S != "max_area") throw new HOperatorException("SelectShapeStd: unsupported shape " + shape.S);
@@ -36,12 +34,11 @@ namespace HalconDotNet
 
         public static void FillUp(HObject region, out HObject regionFillUp) => regionFillUp = RA.Each(region, g => RA.FillHoles(g, 0, double.MaxValue));
 
-        /// <summary>Fills the holes whose area is in [min, max].</summary>
+        // Fills the holes whose area is in [min, max].
         public static void FillUpShape(HObject region, out HObject regionFillUp, HTuple feature, HTuple min, HTuple max)
         {
             if (feature.S != "area") throw new HOperatorException("FillUpShape: unsupported feature " + feature.S);
-            double lo = min.D, hi = max.D;
-            regionFillUp = RA.Each(region, g => RA.FillHoles(g, lo, hi));
+            regionFillUp = RA.Each(region, g => RA.FillHoles(g, min.D, max.D));
         }
 
         public static void ErosionCircle(HObject region, out HObject regionErosion, HTuple radius) => regionErosion = RA.Morph(region, radius.D, false);
@@ -49,7 +46,7 @@ namespace HalconDotNet
         public static void OpeningCircle(HObject region, out HObject regionOpening, HTuple radius) => regionOpening = RA.Morph(region, radius.D, false, true);
         public static void ClosingCircle(HObject region, out HObject regionClosing, HTuple radius) => regionClosing = RA.Morph(region, radius.D, true, false);
 
-        /// <summary>"convex" hull, "outer_circle" smallest enclosing circle, "rectangle2" smallest rotated rectangle (of the pixel centres).</summary>
+        // "convex" hull, "outer_circle" smallest enclosing circle, "rectangle2" smallest rotated rectangle (of the pixel centres).
         public static void ShapeTrans(HObject region, out HObject regionTrans, HTuple type)
         {
             Func<Rgn, Rgn> f = type.S switch
@@ -62,13 +59,13 @@ namespace HalconDotNet
             regionTrans = RA.Each(region, f);
         }
 
-        /// <summary>Each region minus the union of sub.</summary>
+        // Each region minus the union of sub.
         public static void Difference(HObject region, HObject sub, out HObject regionDifference) => regionDifference = RA.Combine(region, sub, false);
 
-        /// <summary>Each region of region1 intersected with the union of region2.</summary>
+        // Each region of region1 intersected with the union of region2.
         public static void Intersection(HObject region1, HObject region2, out HObject regionIntersection) => regionIntersection = RA.Combine(region1, region2, true);
 
-        /// <summary>area / (π · max distance² from the centre to a pixel), at most 1.</summary>
+        // area / (π · max distance² from the centre to a pixel), at most 1.
         public static void Circularity(HObject regions, out HTuple circularity)
         {
             circularity = RA.Of(regions).Select(g =>
@@ -76,39 +73,37 @@ namespace HalconDotNet
                 if (g.Count == 0) return 0.0;
                 RA.Moments(g, out long a, out double r, out double c);
                 double d2 = RA.Hull(g).Max(p => (p.r - r) * (p.r - r) + (p.c - c) * (p.c - c));
-                return d2 <= 0 ? 1.0 : Math.Min(1.0, a / (Math.PI * d2));
+                return Math.Min(1.0, a / (Math.PI * d2));
             }).ToArray();
         }
 
         public static void SmallestCircle(HObject regions, out HTuple row, out HTuple column, out HTuple radius)
         {
             var s = RA.Of(regions).Select(g => g.Count == 0 ? default : RA.Sec(RA.Hull(g))).ToList();
-            row = s.Select(x => x.r).ToArray(); column = s.Select(x => x.c).ToArray(); radius = s.Select(x => x.rad).ToArray();
+            row = RA.T(s, x => x.r); column = RA.T(s, x => x.c); radius = RA.T(s, x => x.rad);
         }
 
-        /// <summary>Smallest rotated rectangle of the pixels (as unit squares): centre, angle of the long side, half lengths; all 0 when empty.</summary>
+        // Smallest rotated rectangle of the pixels (as unit squares): centre, angle of the long side, half lengths; all 0 when empty.
         public static void SmallestRectangle2(HObject regions, out HTuple row, out HTuple column, out HTuple phi, out HTuple length1, out HTuple length2)
         {
             var s = RA.Of(regions).Select(g => g.Count == 0 ? default : RA.MinRect(RA.Hull(g), 0.5)).ToList();
-            row = s.Select(x => x.r).ToArray(); column = s.Select(x => x.c).ToArray(); phi = s.Select(x => x.phi).ToArray();
-            length1 = s.Select(x => x.l1).ToArray(); length2 = s.Select(x => x.l2).ToArray();
+            row = RA.T(s, x => x.r); column = RA.T(s, x => x.c); phi = RA.T(s, x => x.phi); length1 = RA.T(s, x => x.l1); length2 = RA.T(s, x => x.l2);
         }
 
-        /// <summary>Rows and columns of all pixels, row by row.</summary>
+        // Rows and columns of all pixels, row by row.
         public static void GetRegionPoints(HObject region, out HTuple rows, out HTuple columns)
         {
             var p = region.One<Rgn>().Points().ToList();
             rows = p.Select(x => x.r).ToArray(); columns = p.Select(x => x.c).ToArray();
         }
 
-        /// <summary>One pixel wide, 8-connected skeleton (topology-preserving thinning).</summary>
+        // One pixel wide, 8-connected skeleton (topology-preserving thinning).
         public static void Skeleton(HObject region, out HObject skeleton) => skeleton = RA.Each(region, RA.Thin);
 
         public static void AreaCenter(HObject regions, out HTuple area, out HTuple row, out HTuple column)
         {
-            var a = new List<object>(); var r = new List<double>(); var c = new List<double>();
-            foreach (var g in RA.Of(regions)) { RA.Moments(g, out long n, out double rr, out double cc); a.Add(n); r.Add(rr); c.Add(cc); }
-            area = new HTuple(a.ToArray()); row = r.ToArray(); column = c.ToArray();
+            var m = RA.Of(regions).Select(g => { RA.Moments(g, out long a, out double r, out double c); return (a, r, c); }).ToList();
+            area = new HTuple(m.Select(x => (object)x.a).ToArray()); row = RA.T(m, x => x.r); column = RA.T(m, x => x.c);
         }
 
         public static void Contlength(HObject regions, out HTuple contLength) => contLength = RA.Of(regions).Select(g => RA.Length(RA.Border(g))).ToArray();
@@ -119,7 +114,7 @@ namespace HalconDotNet
             circle = new HObject(Enumerable.Range(0, RA.Count(r, c, rad)).Select(i => RA.Circle(RA.At(r, i), RA.At(c, i), RA.At(rad, i))).ToList());
         }
 
-        /// <summary>"border": one closed contour through the centres of the outer border pixels.</summary>
+        // "border": one closed contour through the centres of the outer border pixels.
         public static void GenContourRegionXld(HObject regions, out HObject contours, HTuple mode)
         {
             if (mode.S != "border") throw new HOperatorException("GenContourRegionXld: unsupported mode " + mode.S);
@@ -133,7 +128,7 @@ namespace HalconDotNet
         }
     }
 
-    /// <summary>The algorithms behind the region operators.</summary>
+    // The algorithms behind the region operators.
     internal static class RegionAlg
     {
         internal static IEnumerable<Rgn> Of(HObject o) => o.All<Rgn>();
@@ -141,9 +136,10 @@ namespace HalconDotNet
         internal static HObject Morph(HObject o, double radius, params bool[] dilate) => Each(o, g => dilate.Aggregate(g, (x, d) => Morph(x, radius, d)));
         internal static int Count(params double[][] t) => t.Any(x => x.Length == 0) ? 0 : t.Max(x => x.Length);
         internal static double At(double[] t, int i) => t[Math.Min(i, t.Length - 1)];
+        internal static HTuple T<TS>(IEnumerable<TS> s, Func<TS, double> f) => s.Select(f).ToArray();
         static double Dist((double r, double c) a, (double r, double c) b) => Math.Sqrt((a.r - b.r) * (a.r - b.r) + (a.c - b.c) * (a.c - b.c));
 
-        /// <summary>Mask of the bounding box grown by pad on every side.</summary>
+        // Mask of the bounding box grown by pad.
         static bool[] Mask(Rgn g, int pad, out int r0, out int c0, out int h, out int w)
         {
             g.Bounds(out r0, out c0, out int r1, out int c1);
@@ -151,7 +147,7 @@ namespace HalconDotNet
             return g.ToMask(r0, c0, h, w);
         }
 
-        /// <summary>Runs of the pixels whose centres lie in [lo, hi] per row.</summary>
+        // Runs of the pixels whose centres lie in [lo, hi] per row.
         static Rgn Rows(double y0, double y1, Func<int, (double lo, double hi)> span)
         {
             var row = new List<int>(); var a = new List<int>(); var b = new List<int>();
@@ -164,8 +160,8 @@ namespace HalconDotNet
             return new Rgn(row.ToArray(), a.ToArray(), b.ToArray());
         }
 
-        /// <summary>8-connected components: union-find over runs that touch in the same or the previous row.</summary>
-        internal static List<Rgn> Components(Rgn g)
+        // 8- (k8 = 1) or 4-connected (k8 = 0) components: union-find over runs touching in the same or the previous row.
+        internal static List<Rgn> Components(Rgn g, int k8)
         {
             int n = g.Count;
             var par = Enumerable.Range(0, n).ToArray();
@@ -176,40 +172,24 @@ namespace HalconDotNet
                 if (pe > ps && g.Row[ps] == g.Row[s] - 1)
                     for (int i = ps, j = s; i < pe && j < e;)
                     {
-                        if (g.C0[i] <= g.C1[j] + 1 && g.C1[i] >= g.C0[j] - 1) par[Find(i)] = Find(j);
+                        if (g.C0[i] <= g.C1[j] + k8 && g.C1[i] >= g.C0[j] - k8) par[Find(i)] = Find(j);
                         if (g.C1[i] < g.C1[j]) i++; else j++;
                     }
             }
             return Enumerable.Range(0, n).GroupBy(Find).Select(l => new Rgn(l.Select(i => g.Row[i]).ToArray(), l.Select(i => g.C0[i]).ToArray(), l.Select(i => g.C1[i]).ToArray())).ToList();
         }
 
-        /// <summary>Fills the background components (4-neighbourhood) not reaching the outside whose area is in [lo, hi].</summary>
+        // Adds the holes (4-connected background parts not reaching the outside) whose area is in [lo, hi].
         internal static Rgn FillHoles(Rgn g, double lo, double hi)
         {
-            var m = Mask(g, 1, out int r0, out int c0, out int h, out int w);
-            int n = h * w, head = 0, tail = 0;
-            var seen = new bool[n]; var q = new int[n];
-            void Push(int k) { if (!m[k] && !seen[k]) { seen[k] = true; q[tail++] = k; } }
-            for (int p0 = 0; p0 < n; p0++)
-            {
-                if (m[p0] || seen[p0]) continue;
-                int start = tail;
-                Push(p0);
-                while (head < tail)
-                {
-                    int p = q[head++], x = p % w;
-                    if (x > 0) Push(p - 1);
-                    if (x < w - 1) Push(p + 1);
-                    if (p >= w) Push(p - w);
-                    if (p + w < n) Push(p + w);
-                }
-                if (p0 > 0 && tail - start >= lo && tail - start <= hi) // pixel 0 lies outside
-                    for (int k = start; k < tail; k++) m[q[k]] = true;
-            }
+            var m = Mask(g, 0, out int r0, out int c0, out int h, out int w);
+            foreach (var x in Components(Combine(Rgn.Rect(r0 - 1, c0 - 1, r0 + h, c0 + w), g, false), 0).Skip(1)) // the first is the outside
+                if (x.Area >= lo && x.Area <= hi)
+                    foreach (var p in x.Points()) m[(p.r - r0) * w + p.c - c0] = true;
             return Rgn.FromMask(m, r0, c0, h, w);
         }
 
-        /// <summary>Dilation (pixels within radius of the region) or erosion (pixels farther than radius from the rest), by a Euclidean distance transform.</summary>
+        // Dilation: pixels within radius of the region; erosion: region pixels farther than radius from the rest.
         internal static Rgn Morph(Rgn g, double radius, bool dilate)
         {
             int pad = dilate ? (int)Math.Ceiling(Math.Max(radius, 0)) + 2 : 1;
@@ -220,8 +200,7 @@ namespace HalconDotNet
             return Rgn.FromMask(o, r0, c0, h, w);
         }
 
-        /// <summary>Squared distance of every pixel to the nearest pixel where m equals val: column distances, then the
-        /// lower envelope of parabolas per row (Felzenszwalb–Huttenlocher).</summary>
+        // Squared distance to the nearest pixel where m is val: column distances, then per row the lower envelope of parabolas (Felzenszwalb–Huttenlocher).
         static double[] Edt(bool[] m, bool val, int h, int w)
         {
             const int Inf = 1 << 28;
@@ -236,7 +215,7 @@ namespace HalconDotNet
                 {
                     if (g[o + q] >= Inf) continue;
                     f[q] = (double)g[o + q] * g[o + q];
-                    double s = double.NegativeInfinity;
+                    double s = 0;
                     for (; k >= 0; k--)
                     {
                         s = (f[q] + (double)q * q - f[v[k]] - (double)v[k] * v[k]) / (2.0 * (q - v[k]));
@@ -253,7 +232,7 @@ namespace HalconDotNet
             return d;
         }
 
-        /// <summary>Convex hull of the pixel centres (monotone chain, no collinear points); 1 or 2 points when degenerate.</summary>
+        // Convex hull of the pixel centres (monotone chain, no collinear points); 1 or 2 points if degenerate.
         internal static List<(double r, double c)> Hull(Rgn g)
         {
             var p = g.Row.SelectMany((r, i) => new[] { (r: (long)r, c: (long)g.C0[i]), (r, c: (long)g.C1[i]) }).Distinct().OrderBy(x => x.r).ThenBy(x => x.c).ToList();
@@ -265,7 +244,7 @@ namespace HalconDotNet
             return h.Take(p.Count < 3 ? p.Count : k - 1).Select(x => ((double)x.r, (double)x.c)).ToList();
         }
 
-        /// <summary>The pixels whose centres lie in the convex polygon (vertices in order; 1 or 2 vertices allowed).</summary>
+        // The pixels whose centres lie in the convex polygon (vertices in order; 1 or 2 vertices allowed).
         internal static Rgn FillPoly(IList<(double r, double c)> p)
             => Rows(p.Min(x => x.r), p.Max(x => x.r), y =>
             {
@@ -288,7 +267,7 @@ namespace HalconDotNet
                 return q < 0 ? (1, 0) : (c - hw, c + hw);
             });
 
-        /// <summary>Long axis along (drow, dcol) = (-sin phi, cos phi).</summary>
+        // Long axis along (drow, dcol) = (-sin phi, cos phi).
         internal static Rgn Rect2(double r, double c, double phi, double l1, double l2)
         {
             double ur = -Math.Sin(phi), uc = Math.Cos(phi);
@@ -296,7 +275,7 @@ namespace HalconDotNet
                 .Select(s => (r + s.Item1 * l1 * ur + s.Item2 * l2 * uc, c + s.Item1 * l1 * uc - s.Item2 * l2 * ur)).ToList());
         }
 
-        /// <summary>Smallest enclosing circle of points (Welzl, iterative, shuffled).</summary>
+        // Smallest enclosing circle of hull points (Welzl, iterative, shuffled; no three of them are collinear).
         internal static (double r, double c, double rad) Sec(List<(double r, double c)> pts)
         {
             var rnd = new Random(1); var p = pts.OrderBy(_ => rnd.Next()).ToList();
@@ -305,7 +284,6 @@ namespace HalconDotNet
             (double, double, double) Three((double r, double c) a, (double r, double c) b, (double r, double c) q)
             {
                 double br = b.r - a.r, bc = b.c - a.c, qr = q.r - a.r, qc = q.c - a.c, d = 2 * (br * qc - bc * qr), b2 = br * br + bc * bc, q2 = qr * qr + qc * qc;
-                if (Math.Abs(d) < 1e-12) return new[] { Two(a, b), Two(a, q), Two(b, q) }.OrderBy(x => x.Item3).Last();
                 double cr = (qc * b2 - bc * q2) / d, cc = (br * q2 - qr * b2) / d;
                 return (a.r + cr, a.c + cc, Math.Sqrt(cr * cr + cc * cc));
             }
@@ -324,8 +302,7 @@ namespace HalconDotNet
             return s;
         }
 
-        /// <summary>Smallest-area rectangle around the hull, one side on a hull edge: centre, angle of the long side in
-        /// (-π/2, π/2], half lengths (each plus add).</summary>
+        // Smallest rectangle around the hull (a side on a hull edge): centre, angle of the long side in (-π/2, π/2], half lengths + add.
         internal static (double r, double c, double phi, double l1, double l2) MinRect(List<(double r, double c)> h, double add = 0)
         {
             if (h.Count == 1) return (h[0].r, h[0].c, 0, add, add);
@@ -348,16 +325,12 @@ namespace HalconDotNet
 
         internal static void Moments(Rgn g, out long area, out double row, out double col)
         {
-            area = 0; double sr = 0, sc = 0;
-            for (int i = 0; i < g.Count; i++)
-            {
-                long n = g.C1[i] - g.C0[i] + 1;
-                area += n; sr += (double)g.Row[i] * n; sc += (g.C0[i] + g.C1[i]) * 0.5 * n;
-            }
-            row = area == 0 ? 0 : sr / area; col = area == 0 ? 0 : sc / area;
+            area = g.Area; row = col = 0;
+            for (int i = 0; i < g.Count; i++) { row += (double)g.Row[i] * (g.C1[i] - g.C0[i] + 1); col += (g.C0[i] + g.C1[i]) * 0.5 * (g.C1[i] - g.C0[i] + 1); }
+            if (area > 0) { row /= area; col /= area; }
         }
 
-        /// <summary>Union of regions as sorted, merged runs.</summary>
+        // Union of regions as sorted, merged runs.
         internal static Rgn Union(IEnumerable<Rgn> rs)
         {
             var row = new List<int>(); var a = new List<int>(); var b = new List<int>();
@@ -372,7 +345,7 @@ namespace HalconDotNet
 
         internal static HObject Combine(HObject a, HObject b, bool intersect) { var u = Union(Of(b)); return new HObject(Of(a).Select(g => Combine(g, u, intersect)).ToList()); }
 
-        /// <summary>g ∩ u (intersect) or g \ u, for u with merged runs.</summary>
+        // g ∩ u (intersect) or g \ u, for u with merged runs.
         internal static Rgn Combine(Rgn g, Rgn u, bool intersect)
         {
             var row = new List<int>(); var a = new List<int>(); var b = new List<int>();
@@ -394,8 +367,7 @@ namespace HalconDotNet
 
         static readonly int[] DR = { 0, 1, 1, 1, 0, -1, -1, -1 }, DC = { 1, 1, 0, -1, -1, -1, 0, 1 }; // E, SE, S, SW, W, NW, N, NE (clockwise)
 
-        /// <summary>Moore-neighbour tracing (clockwise) of the outer border of the component holding the first pixel; stops
-        /// when it leaves the start pixel the way it first did.</summary>
+        // Moore-neighbour tracing (clockwise) of the outer border of the first pixel's component, until it leaves the start as it first did.
         internal static Cont Border(Rgn g)
         {
             if (g.Count == 0) return new Cont(new double[0], new double[0]);
@@ -416,23 +388,21 @@ namespace HalconDotNet
 
         internal static double Length(Cont k) => Enumerable.Range(1, Math.Max(k.R.Length - 1, 0)).Sum(i => Dist((k.R[i], k.C[i]), (k.R[i - 1], k.C[i - 1])));
 
-        /// <summary>Thinning in N, S, E, W sub-passes: removes border pixels on that side that are simple (8-connectivity
-        /// number 1) and not line ends, one after the other.</summary>
+        // Thinning in N, S, E, W sub-passes: removes, one by one, border pixels of that side that are simple and not line ends.
         internal static Rgn Thin(Rgn g)
         {
             var m = Mask(g, 1, out int r0, out int c0, out int h, out int w);
             int[] off = { -w, -w + 1, 1, w + 1, w, w - 1, -1, -w - 1 }; // N, NE, E, SE, S, SW, W, NW
-            var stamp = new int[m.Length];
             bool Removable(int p)
             {
                 int b = 0, n8 = 0;
                 for (int k = 0; k < 8; k++) if (m[p + off[k]]) b++;
                 for (int k = 0; k < 8; k += 2) if (!m[p + off[k]] && (m[p + off[k + 1]] || m[p + off[(k + 2) % 8]])) n8++;
-                return b >= 2 && n8 == 1;
+                return b >= 2 && n8 == 1; // not a line end, and simple (8-connectivity number 1)
             }
             // pixels to look at: all at first, then the neighbours of removed ones
             var act = Enumerable.Range(0, m.Length).Where(p => m[p]).ToList();
-            for (int round = 1; act.Count > 0; round++)
+            while (act.Count > 0)
             {
                 var next = new List<int>();
                 foreach (int dir in new[] { 0, 4, 2, 6 })
@@ -440,9 +410,9 @@ namespace HalconDotNet
                     {
                         if (!Removable(p)) continue;
                         m[p] = false;
-                        foreach (int o in off) if (m[p + o] && stamp[p + o] != round) { stamp[p + o] = round; next.Add(p + o); }
+                        foreach (int o in off) if (m[p + o]) next.Add(p + o);
                     }
-                next.Sort(); act = next;
+                next.Sort(); act = next.Where((p, i) => i == 0 || p != next[i - 1]).ToList();
             }
             return Rgn.FromMask(m, r0, c0, h, w);
         }
