@@ -129,6 +129,28 @@ namespace Tests
         }
 
         [Fact]
+        public void EachRingWidthPastItsLimitIsAnNgLine()
+        {
+            var job = Plant.Job(RingPart());
+            var tool = Plant.Tool(job, Inspectiontype.Inspection1);
+            tool.Colloidmaxwith = 20;
+            tool.Colloidmaxdia = tool.CcLmaxdistance = 1000;
+            var result = Run(tool, job, false);
+            Assert.Equal(24, result.Strlist.Count);
+            Assert.All(result.Strlist, line => Assert.StartsWith("胶宽：", line));
+        }
+
+        [Fact]
+        public void AMissingUpstreamValueIsAnInputError()
+        {
+            var (job, tool) = Linked();
+            job.Outputs.RemoveAll(o => o.Name == "圆形测量2.半径");
+            string text = Plant.Capture(() => Assert.False(tool.ExeModule()));
+            Assert.Contains("输入异常", text);
+            Assert.Empty(job.ResultsDic);
+        }
+
+        [Fact]
         public void ADarkSpotInTheHoleIsDirt()
         {
             Project.Instance.CirAOIPara.Erosion = 0;
@@ -140,6 +162,18 @@ namespace Tests
             Assert.Equal(40, Project.Instance.CirAOIPara.Erosion);
             Assert.IsType<HRegion>(job.GeOutPutParamByName("圆孔检测1.脏污", DataType.HRegion));
             Assert.Contains("脏污：有", result.Strlist);
+        }
+
+        /// <summary>The jpg files under root ("\\" read as "/"), once both images are written and the old folder is gone.</summary>
+        static string[] SavedImages(string root, string old)
+        {
+            string[] files = new string[0];
+            for (int i = 0; i < 100 && (files.Length < 2 || Directory.Exists(old)); i++)
+            {
+                Thread.Sleep(100);
+                files = Directory.GetFiles(root, "*.jpg", SearchOption.AllDirectories).Select(f => f.Replace('\\', '/')).ToArray();
+            }
+            return files;
         }
 
         [Fact]
@@ -154,16 +188,35 @@ namespace Tests
             tool.imageSavePath = root;
             tool.daynum = 7;
             Run(tool, job, true);
-            string[] files = new string[0];
-            for (int i = 0; i < 100 && (files.Length < 2 || Directory.Exists(old)); i++)
-            {
-                Thread.Sleep(100);
-                files = Directory.GetFiles(root, "*.jpg", SearchOption.AllDirectories).Select(f => f.Replace('\\', '/')).ToArray();
-            }
+            string[] files = SavedImages(root, old);
             // The result image's path is written with "\", which Mono keeps in the file name.
             Assert.Contains(files, f => f.Contains("/Origin/OK/"));
             Assert.Contains(files, f => f.Contains("/Result/OK/"));
             Assert.False(Directory.Exists(old));
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void NgImagesGoToNgAndMonthsCountThirtyDays()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "circleaoi-save-" + Guid.NewGuid());
+            string older = Path.Combine(root, "older"), newer = Path.Combine(root, "newer");
+            Directory.CreateDirectory(older);
+            Directory.CreateDirectory(newer);
+            Directory.SetLastWriteTime(older, DateTime.Now.AddDays(-61));
+            Directory.SetLastWriteTime(newer, DateTime.Now.AddDays(-59));
+            var (job, tool) = Linked();
+            tool.PGBMdis = 0;
+            tool.bSaveImage = true;
+            tool.imageSavePath = root;
+            tool.savetype = savetype.month;
+            tool.daynum = 2;
+            Run(tool, job, false);
+            string[] files = SavedImages(root, older);
+            Assert.Contains(files, f => f.Contains("/Origin/NG/"));
+            Assert.Contains(files, f => f.Contains("/Result/NG/"));
+            Assert.False(Directory.Exists(older));
+            Assert.True(Directory.Exists(newer));
             Directory.Delete(root, true);
         }
 
