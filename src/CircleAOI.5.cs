@@ -237,7 +237,8 @@ namespace ZenviNo
                     Result res = commonResult.Circleresult;
                     foreach (double width in res._lstRingWidth)
                         CheckItem("胶宽", width, Colloidminwith <= width && width <= Colloidmaxwith);
-                    CheckItem("外圆孔径", 2 * res.outterCircleRadius, Colloidmixdia <= 2 * res.outterCircleRadius && 2 * res.outterCircleRadius <= Colloidmaxdia);
+                    double outerDiameter = 2 * res.outterCircleRadius;
+                    CheckItem("外圆孔径", outerDiameter, Colloidmixdia <= outerDiameter && outerDiameter <= Colloidmaxdia);
                     CheckItem("同心距", res.circleCenterDist, res.circleCenterDist <= CcLmaxdistance);
                     break;
                 case Inspectiontype.Inspection3:

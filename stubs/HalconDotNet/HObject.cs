@@ -185,7 +185,6 @@ namespace HalconDotNet
     {
         public HRegion() { }
         public HRegion(HObject obj) : base(obj) { }
-        internal HRegion(IEnumerable<Rgn> regions) : base(regions) { }
 
         public HRegion ClosingCircle(double radius) { HOperatorSet.ClosingCircle(this, out HObject o, radius); return new HRegion(o); }
         public HRegion OpeningCircle(double radius) { HOperatorSet.OpeningCircle(this, out HObject o, radius); return new HRegion(o); }

@@ -75,7 +75,6 @@ namespace HalconDotNet
         public HTuple TupleConcat(HTuple b) => new HTuple(V.Concat(b.V).ToArray());
         public HTuple TupleSelect(HTuple index) => new HTuple(index.V.Select(i => V[Convert.ToInt32(i)]).ToArray());
         public HTuple TupleRad() => new HTuple(DArr.Select(d => d * Math.PI / 180).ToArray());
-        public HTuple TupleDeg() => new HTuple(DArr.Select(d => d * 180 / Math.PI).ToArray());
         public HTuple TupleNotEqual(HTuple b) => new HTuple(!V.SequenceEqual(b.V, new ValueComparer()));
         public HTuple TupleGreater(HTuple b) => new HTuple(Compare(b) > 0);
         public HTuple TupleMax() => new HTuple(new[] { NonEmpty.OrderBy(ToD).Last() });
