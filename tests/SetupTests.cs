@@ -57,7 +57,14 @@ namespace Tests
         [Fact]
         public void TheRadioButtonsDrawAndClearTheSearchRectangle()
         {
-            var tool = Plant.Tool(Plant.Job(Plant.Part(64, 40)));
+            // Part A (r 120) inside the rectangle the radio button draws, the larger part B outside it.
+            var job = Plant.Job(Plant.Part(1400, 30, (400, 500, 165, 200), (400, 500, 150, 40), (400, 500, 120, 230),
+                (900, 800, 255, 200), (900, 800, 240, 40), (900, 800, 200, 230)));
+            var tool = Plant.Tool(job);
+            tool.Scalepix = 10;
+            tool.Colloidmaxwith = 1000;
+            tool.Colloidmaxdia = 10000;
+            tool.CcLmaxdistance = 100;
             var dialog = UI_CircleAOI.Instance;
             dialog.loadFrom = true;
             dialog.radioButton1.Checked = dialog.radioButton4.Checked = false;
@@ -70,6 +77,11 @@ namespace Tests
             Assert.Equal(new[] { 200.0, 200, 600, 800 }, new[] { roi.Row1, roi.Column1, roi.Row2, roi.Column2 });
             HalconDotNet.HOperatorSet.AreaCenter(tool.SearchRegion, out var area, out _, out _);
             Assert.Equal(401 * 601, area.I);
+            tool.ExeModule();
+            var circle = job.ResultsDic["圆孔检测1"].Single().Circleresult;
+            Assert.Equal(400, circle.innerCircleY / 10, 0); // results are pixels times Scalepix
+            Assert.Equal(500, circle.innerCircleX / 10, 0);
+            Assert.InRange(circle.innerCircleRadius / 10, 118.5, 121.5);
 
             dialog.radioButton4.Checked = true;
             Assert.Equal(RegionType.Null, tool.searchRegionType);

@@ -36,11 +36,11 @@ namespace HalconDotNet
             height = new HTuple(imgs.Select(i => i.H).ToArray());
         }
 
-        /// <summary>The image with its domain set to the region, clipped to the image.</summary>
+        /// <summary>The image with its domain set to the part of the region inside its old domain.</summary>
         public static void ReduceDomain(HObject image, HObject region, out HObject imageReduced)
         {
             var r = region.One<Rgn>();
-            imageReduced = Obj(image.All<Img>().Select(i => i.WithDomain(r)));
+            imageReduced = Obj(image.All<Img>().Select(i => i.WithDomain(RegionAlg.Combine(r, i.Dom, true))));
         }
 
         public static void GenRectangle1(out HObject rectangle, HTuple row1, HTuple column1, HTuple row2, HTuple column2)
