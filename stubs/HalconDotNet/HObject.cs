@@ -70,18 +70,6 @@ namespace HalconDotNet
                 }
             return new Rgn(row.ToArray(), a.ToArray(), b.ToArray());
         }
-
-        /// <summary>The part of the region inside rows 0..h-1 and columns 0..w-1.</summary>
-        internal Rgn Clip(int h, int w)
-        {
-            var row = new List<int>(); var a = new List<int>(); var b = new List<int>();
-            for (int i = 0; i < Row.Length; i++)
-            {
-                if (Row[i] < 0 || Row[i] >= h || C1[i] < 0 || C0[i] >= w) continue;
-                row.Add(Row[i]); a.Add(Math.Max(C0[i], 0)); b.Add(Math.Min(C1[i], w - 1));
-            }
-            return new Rgn(row.ToArray(), a.ToArray(), b.ToArray());
-        }
     }
 
     /// <summary>An image: W x H pixels, channels of bytes (Type "byte") or of floats (other types), and its domain.</summary>
@@ -98,7 +86,7 @@ namespace HalconDotNet
         internal Img(int w, int h, byte[][] b, Rgn dom) { W = w; H = h; B = b; Dom = dom ?? Rgn.Rect(0, 0, h - 1, w - 1); }
         internal Img(int w, int h, string type, float[][] f, Rgn dom) { W = w; H = h; Type = type; F = f; Dom = dom ?? Rgn.Rect(0, 0, h - 1, w - 1); }
         internal int Channels => B != null ? B.Length : F.Length;
-        internal Img WithDomain(Rgn dom) => B != null ? new Img(W, H, B, dom.Clip(H, W)) : new Img(W, H, Type, F, dom.Clip(H, W));
+        internal Img WithDomain(Rgn dom) => B != null ? new Img(W, H, B, dom) : new Img(W, H, Type, F, dom);
         internal bool[] DomainMask() => Dom.ToMask(0, 0, H, W);
         internal static byte Clip(double v) => v <= 0 ? (byte)0 : v >= 255 ? (byte)255 : (byte)Math.Round(v);
     }

@@ -26,7 +26,7 @@ namespace HalconDotNet
                 Img a = p.Item1, b = p.Item2;
                 Pix.SameSize(a, b);
                 if (a.Channels != b.Channels || a.Type != b.Type) throw new HOperatorException("SubImage: channels or types differ");
-                var dom = ReferenceEquals(a.Dom, b.Dom) ? a.Dom : Pix.And(a.Dom, b.Dom, a.H, a.W);
+                var dom = ReferenceEquals(a.Dom, b.Dom) ? a.Dom : RegionAlg.Combine(a.Dom, b.Dom, true);
                 return Pix.Map(a, dom, (c, k) => (Pix.Get(a, c, k) - Pix.Get(b, c, k)) * m + a0);
             }));
         }
@@ -265,13 +265,6 @@ namespace HalconDotNet
                 var la = a.All<Img>().ToList(); var lb = b.All<Img>().ToList();
                 if (lb.Count != la.Count && lb.Count != 1) throw new HOperatorException("object counts differ");
                 return la.Select((x, k) => Tuple.Create(x, lb[lb.Count == 1 ? 0 : k]));
-            }
-
-            internal static Rgn And(Rgn a, Rgn b, int h, int w)
-            {
-                bool[] ma = a.ToMask(0, 0, h, w), mb = b.ToMask(0, 0, h, w);
-                for (int k = 0; k < ma.Length; k++) ma[k] &= mb[k];
-                return Rgn.FromMask(ma, 0, 0, h, w);
             }
 
             /// <summary>An image like i with values f(channel, index) (byte: rounded, clipped) and domain dom (null: full).</summary>
