@@ -101,6 +101,9 @@ namespace ZenviNo
                // Multiplies the grey values by cdirty5 with no offset before the starved check.
                HImage tempimage = hi.ScaleImage(cdirty5, 0);
                 starvedbool5 = checkestarved(tempimage);
+                reimg5.Dispose();
+                hi.Dispose();
+                tempimage.Dispose();
                 ho_DstContours.Dispose();
                 HOperatorSet.SmoothContoursXld(ho_Contours, out ho_DstContours, 55);
                 hv_Row1.Dispose(); hv_Column1.Dispose(); hv_Radius1.Dispose(); hv_StartPhi1.Dispose(); hv_EndPhi1.Dispose(); hv_PointOrder1.Dispose();
@@ -262,12 +265,12 @@ namespace ZenviNo
                 HRegion hreg1 = new HRegion(ho_RegionOpening1), hreg2 = new HRegion(ho_RegionOpening);
                 if (showBing)
                 {
-                    AddOutPutParam("外胶体", DataType.Image.ToString(), hreg1);
+                    AddOutPutParam("外胶体", DataType.Region.ToString(), hreg1);
                     AddOutPutParam("内胶体", DataType.Region.ToString(), hreg2);
                 }
                 if (Showcircleo)
                 {
-                    AddOutPutParam("内圆圆心", DataType.DXF.ToString(), hxld1);
+                    AddOutPutParam("内圆圆心", DataType.XLD.ToString(), hxld1);
                     AddOutPutParam("外圆圆心", DataType.XLD.ToString(), hxld2);
                 }
                 // The outer region is painted green (0,255,0) and the inner region yellow

@@ -100,7 +100,8 @@ namespace ZenviNo
                             commonResult.Circleresults.Add(commonResult.Circleresult);
 
                             // Measurements are converted only when a radius above zero was found;
-                            // otherwise Distance, Radius and position keep their defaults.
+                            // otherwise Distance, Radius and position keep their defaults and the
+                            // measurement counts as failed.
                             if (commonResult.Circleresult.innerCircleRadius > 0)
                             {
                                 // Pixel values are divided by Scalepix and rounded to 5 decimals;
@@ -110,6 +111,8 @@ namespace ZenviNo
                                 commonResult.Q_COL = Math.Round(commonResult.Circleresult.innerCircleX / Scalepix, 5);
                                 commonResult.Q_ROW = Math.Round(commonResult.Circleresult.innerCircleY / Scalepix, 5);
                             }
+                            else
+                                Runexstate = false;
                             break;
                         case Inspectiontype.Inspection3:
                             commonResult.Circleresults = Inspection3(Image, Startangle, Endangle, Stepangle, Scalepix);
@@ -149,6 +152,8 @@ namespace ZenviNo
                                 commonResult.Q_COL = Math.Round(commonResult.Circleresult.innerCircleX / Scalepix, 5);
                                 commonResult.Q_ROW = Math.Round(commonResult.Circleresult.innerCircleY / Scalepix, 5);
                             }
+                            else
+                                Runexstate = false;
                             break;
                         case Inspectiontype.Inspection5:
                             commonResult.Circleresult = Inspection7(Image, Scalepix);
@@ -159,6 +164,8 @@ namespace ZenviNo
                                 commonResult.Q_COL = Math.Round(commonResult.Circleresult.innerCircleX / Scalepix, 5);
                                 commonResult.Q_ROW = Math.Round(commonResult.Circleresult.innerCircleY / Scalepix, 5);
                             }
+                            else
+                                Runexstate = false;
                             break;
                     }
                     Checkresult();
@@ -207,8 +214,11 @@ namespace ZenviNo
                     if (ttt == null || !ttt.IsAlive)
                     {
                         // Runexstate is captured as the OK/NG state so the images go into the
-                        // matching OK or NG folder.
-                        ttt = new Thread(() => SaveImg(Runexstate));
+                        // matching OK or NG folder. The images and check lines are taken now, since
+                        // the next run replaces ResultImage and clears the lists while they are saved.
+                        HImage origin = OriginImage, result = ResultImage;
+                        List<string> messages = CheckMessage.ToList(), states = CheckState.ToList();
+                        ttt = new Thread(() => SaveImg(Runexstate, origin, result, messages, states));
                         ttt.IsBackground = true;
                         ttt.Start();
                     }
@@ -273,7 +283,8 @@ namespace ZenviNo
                 L_resultList.Add(line);
         }
 
-        internal void SaveImg(bool Runstate)
+        // The images and check lines are those of the run that started the save, handed in by ExeModule.
+        internal void SaveImg(bool Runstate, HImage OriginImage, HImage ResultImage, List<string> CheckMessage, List<string> CheckState)
         {
             try
             {
@@ -338,8 +349,8 @@ namespace ZenviNo
                 }
 
                 // Writing runs on another task, so ClearFile can start before the files are
-                // written.
-                Task.Run(() =>
+                // written; the thread then waits for it, so that it lives as long as the save.
+                Task save = Task.Run(() =>
                 {
                     if (OriginImage != null && OriginImage.IsInitialized())
                     {
@@ -357,7 +368,10 @@ namespace ZenviNo
                                     var resultbitmap = HImage2RGBBitmap(ResultImage);
                                     writeimage(resultbitmap, CheckMessage, CheckState, reuiltpath);
                                 }
-                                catch { }
+                                catch (Exception error)
+                                {
+                                    Log.SaveError(error);
+                                }
                             }
                         }
                         else
@@ -372,12 +386,16 @@ namespace ZenviNo
                                     var resultbitmap = HImage2RGBBitmap(ResultImage);
                                     writeimage(resultbitmap, CheckMessage, CheckState, reuiltpath);
                                 }
-                                catch { }
+                                catch (Exception error)
+                                {
+                                    Log.SaveError(error);
+                                }
                             }
                         }
                     }
                 });
                 ClearFile();
+                save.Wait();
             }
             catch (Exception error)
             {
@@ -438,6 +456,7 @@ namespace ZenviNo
             HImage image_r = new HImage();
             HImage image_g = new HImage();
             HImage image_b = new HImage();
+            HImage previous = ResultImage;
             try
             {
                 // For a single-channel image the region is painted once per colour value and the
@@ -464,6 +483,8 @@ namespace ZenviNo
                 image_r.Dispose();
                 image_g.Dispose();
                 image_b.Dispose();
+                if (!ReferenceEquals(ResultImage, previous))
+                    previous.Dispose();
             }
         }
         internal void PainrgbXLD(HXLD painxld, double r, double g, double b)
@@ -471,6 +492,7 @@ namespace ZenviNo
             HImage image_r = new HImage();
             HImage image_g = new HImage();
             HImage image_b = new HImage();
+            HImage previous = ResultImage;
             try
             {
                 if (ResultImage.CountChannels() == 1)
@@ -494,6 +516,8 @@ namespace ZenviNo
                 image_r.Dispose();
                 image_g.Dispose();
                 image_b.Dispose();
+                if (!ReferenceEquals(ResultImage, previous))
+                    previous.Dispose();
             }
         }
         public Bitmap HImage2GrayBitmap(HObject image)
@@ -585,7 +609,9 @@ namespace ZenviNo
             Graphics g = Graphics.FromImage(image24);
 
             g.DrawImage(image32, new Rectangle(0, 0, image32.Width, image32.Height));
+            g.Dispose();
             image32.Dispose();
+            ho_imgTrans.Dispose();
 
             return image24;
         }
@@ -594,6 +620,7 @@ namespace ZenviNo
         {
             using (Graphics g = Graphics.FromImage(image))
             {
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                 // message and color are read by the same index, so color must have at least as
                 // many entries as message.
                 for (int i = 0; i < message.Count; i++)
@@ -602,19 +629,17 @@ namespace ZenviNo
                     {
                         string text = message[i].ToString();
                         Font font = new Font("Arial", 40, FontStyle.Bold);
-                        Brush brush = new SolidBrush(Color.Green);
                         // Only the exact string "NG" turns the text red; any other state is drawn
                         // green.
-                        if (color[i] == "NG")
-                            brush = new SolidBrush(Color.Red);
+                        Brush brush = new SolidBrush(color[i] == "NG" ? Color.Red : Color.Green);
                         // Lines start 200 pixels down and are 55 pixels apart; the third message
                         // sits at y = 310.
                         PointF point = new PointF(50, 200 + i * 55);
                         g.DrawString(text, font, brush, point);
+                        font.Dispose();
+                        brush.Dispose();
                     }
                 }
-
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
             }
             image.Save(path, ImageFormat.Jpeg);

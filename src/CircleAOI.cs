@@ -692,7 +692,8 @@ namespace ZenviNo
                         {
                             foreach (ToolBase tool in jj.L_toolList)
                             {
-                                if (tool.ModuleParam.PluginName.StartsWith("圆形测量"))
+                                // A name already listed by an earlier opening is not added again.
+                                if (tool.ModuleParam.PluginName.StartsWith("圆形测量") && !UI_CircleAOI.Instance.cComboBox2.Items.Contains(tool.ModuleParam.ModuleName))
                                 {
                                     UI_CircleAOI.Instance.cComboBox2.Add(tool.ModuleParam.ModuleName);
                                     UI_CircleAOI.Instance.cComboBox3.Add(tool.ModuleParam.ModuleName);

@@ -69,9 +69,9 @@ namespace Tests
             Assert.InRange(area.D, Math.PI * 190 * 190, Math.PI * 200 * 200);
         }
 
-        static (Cthread, CircleAOI) Linked()
+        static (Cthread, CircleAOI) Linked(int size = 64)
         {
-            var job = Plant.Job(Plant.Part(64, 40));
+            var job = Plant.Job(Plant.Part(size, 40));
             foreach (var (tool, x, y, r) in new[] { ("圆形测量1", 300.0, 200.0, 50.0), ("圆形测量2", 303.0, 204.0, 80.0) })
                 foreach (var (name, value) in new[] { ("圆心X", x), ("圆心Y", y), ("半径", r), ("圆度", 0.99), ("平均直径", 2 * r), ("最大直径", 2 * r), ("最小直径", 2 * r) })
                     job.Outputs.Add(new OutputParam { Name = tool + "." + name, Type = "Double", Value = value });
@@ -108,6 +108,8 @@ namespace Tests
             Assert.InRange((double)Plant.Output(job, "内圆孔径"), 5.0 * 0.99, 5.0 * 1.01);
             Assert.InRange((double)Plant.Output(job, "内圆相似度"), 0.9, 1.0);
             Assert.InRange(result.Circleresult.innerCircleX / 10, 699, 701);
+            Assert.Equal(new[] { "Region", "Region", "XLD", "XLD" },
+                new[] { "外胶体", "内胶体", "内圆圆心", "外圆圆心" }.Select(name => job.Outputs.Single(o => o.Name == "圆孔检测1." + name).Type));
         }
 
         [Fact]
@@ -205,16 +207,21 @@ namespace Tests
             Directory.CreateDirectory(newer);
             Directory.SetLastWriteTime(older, DateTime.Now.AddDays(-61));
             Directory.SetLastWriteTime(newer, DateTime.Now.AddDays(-59));
-            var (job, tool) = Linked();
+            var (job, tool) = Linked(400);
             tool.PGBMdis = 0;
             tool.bSaveImage = true;
             tool.imageSavePath = root;
             tool.savetype = savetype.month;
             tool.daynum = 2;
             Run(tool, job, false);
+            // The next run passes and saves nothing; the NG run's result image keeps its red NG line.
+            tool.bSaveImage = false;
+            tool.PGBMdis = 50;
+            Assert.True(tool.ExeModule());
             string[] files = SavedImages(root, older);
             Assert.Contains(files, f => f.Contains("/Origin/NG/"));
-            Assert.Contains(files, f => f.Contains("/Result/NG/"));
+            using (var result = new Bitmap(Directory.GetFiles(root, "*.jpg", SearchOption.AllDirectories).Single(f => f.Replace('\\', '/').Contains("/Result/NG/"))))
+                Assert.Contains(Enumerable.Range(0, 400 * 400).Select(i => result.GetPixel(i % 400, i / 400)), p => p.R > 150 && p.G < 80);
             Assert.False(Directory.Exists(older));
             Assert.True(Directory.Exists(newer));
             Directory.Delete(root, true);
