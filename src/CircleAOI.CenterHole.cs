@@ -313,8 +313,8 @@ namespace ZenviNo
                     base.AddOutPutParam("内圆轮廓", DataType.发送图片Region1.ToString(), debugImg);
                     base.AddOutPutParam("外圆轮廓", DataType.发送图片Region2.ToString(), debugpieN);
                 }
-                Painrgb(debugImg, 0, 255, 0);//内圆改为绿色
-                Painrgb(debugpieN, 0, 0, 255);//外圆改为蓝色
+                PaintRgb(debugImg, 0, 255, 0);//内圆改为绿色
+                PaintRgb(debugpieN, 0, 0, 255);//外圆改为蓝色
 
                 //返回的结果
                 result.circleCenterDist = hv_Var * ratio;

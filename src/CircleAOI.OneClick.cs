@@ -260,7 +260,7 @@ namespace ZenviNo
                 #endregion
                 // These wrappers are created from the HALCON objects before the originals are
                 // disposed in the cleanup below, and they are what goes to the outputs and
-                // Painrgb.
+                // PaintRgb.
                 HXLD hxld1 = new HXLD(ho_Cross), hxld2 = new HXLD(ho_Cross1);
                 HRegion hreg1 = new HRegion(ho_RegionOpening1), hreg2 = new HRegion(ho_RegionOpening);
                 if (showBing)
@@ -275,8 +275,8 @@ namespace ZenviNo
                 }
                 // The outer region is painted green (0,255,0) and the inner region yellow
                 // (255,255,0).
-                Painrgb(hreg1, 0, 255, 0);
-                Painrgb(hreg2, 255, 255, 0);
+                PaintRgb(hreg1, 0, 255, 0);
+                PaintRgb(hreg2, 255, 255, 0);
                 #endregion
                 #region 资源清理
                 // Cleanup runs only on the success path, after every output has been added.

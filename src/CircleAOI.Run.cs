@@ -29,8 +29,7 @@ namespace ZenviNo
                 bool Runexstate = true;
 
                 bEmptyCheck = true;
-                var GetDataState = Getdata();
-                if (!GetDataState)
+                if (!Getdata())
                 {
                     UI_Out.M_instance.Output("输入异常", Color.Red);
                     return false;
@@ -175,15 +174,14 @@ namespace ZenviNo
                         commonResult.str = L_resultList[0];
                         commonResult.Strlist = L_resultList.ToList();
                         commonResult.ResuleCheck = false;                         //判断结果
-                        string LLR = string.Empty;
+                        string ngLines = string.Empty;
                         for (int i = 0; i < L_resultList.Count; i++)
                         {
-                            LLR += L_resultList[i] + ";";
+                            ngLines += L_resultList[i] + ";";
                         }
                         // The NG text is prefixed with position, colour and size fields separated
                         // by semicolons, followed by each NG item ending in ";".
-                        string strwrite = "300" + ";" + "0" + ";" + "red" + ";" + 15 + ";" + string.Empty + LLR;
-                        AddOutPutParam("检测NG信息", DataType.Sting.ToString(), strwrite);       
+                        AddOutPutParam("检测NG信息", DataType.Sting.ToString(), "300;0;red;15;" + ngLines);
                     }
                     else
                     {
@@ -211,16 +209,16 @@ namespace ZenviNo
                 {
                     // At most one save thread runs at a time; if the previous save is still alive,
                     // this cycle's images are not saved.
-                    if (ttt == null || !ttt.IsAlive)
+                    if (saveThread == null || !saveThread.IsAlive)
                     {
                         // Runexstate is captured as the OK/NG state so the images go into the
                         // matching OK or NG folder. The images and check lines are taken now, since
                         // the next run replaces ResultImage and clears the lists while they are saved.
                         HImage origin = OriginImage, result = ResultImage;
                         List<string> messages = CheckMessage.ToList(), states = CheckState.ToList();
-                        ttt = new Thread(() => SaveImg(Runexstate, origin, result, messages, states));
-                        ttt.IsBackground = true;
-                        ttt.Start();
+                        saveThread = new Thread(() => SaveImg(Runexstate, origin, result, messages, states));
+                        saveThread.IsBackground = true;
+                        saveThread.Start();
                     }
                 }
 
@@ -325,27 +323,27 @@ namespace ZenviNo
 
                 // The long date format follows the current culture, so the dated folder name
                 // depends on the machine's regional settings.
-                string dataday = DateTime.Now.ToLongDateString().ToString();
+                string date = DateTime.Now.ToLongDateString();
 
-                string savefolder0 = Path.Combine(imageSavePath, dataday, customer, line, model, "Origin", "OK");                                        //原图
-                string savefolder1 = Path.Combine(imageSavePath, dataday, customer, line, model, "Origin", "NG");
-                string savefolder2 = Path.Combine(imageSavePath, dataday, customer, line, model, "Result", "OK");
-                string savefolder3 = Path.Combine(imageSavePath, dataday, customer, line, model, "Result", "NG");
-                if (!Directory.Exists(savefolder0))
+                string originOkFolder = Path.Combine(imageSavePath, date, customer, line, model, "Origin", "OK");                                        //原图
+                string originNgFolder = Path.Combine(imageSavePath, date, customer, line, model, "Origin", "NG");
+                string resultOkFolder = Path.Combine(imageSavePath, date, customer, line, model, "Result", "OK");
+                string resultNgFolder = Path.Combine(imageSavePath, date, customer, line, model, "Result", "NG");
+                if (!Directory.Exists(originOkFolder))
                 {
-                    Directory.CreateDirectory(savefolder0);
+                    Directory.CreateDirectory(originOkFolder);
                 }
-                if (!Directory.Exists(savefolder1))
+                if (!Directory.Exists(originNgFolder))
                 {
-                    Directory.CreateDirectory(savefolder1);
+                    Directory.CreateDirectory(originNgFolder);
                 }
-                if (!Directory.Exists(savefolder2))
+                if (!Directory.Exists(resultOkFolder))
                 {
-                    Directory.CreateDirectory(savefolder2);
+                    Directory.CreateDirectory(resultOkFolder);
                 }
-                if (!Directory.Exists(savefolder3))
+                if (!Directory.Exists(resultNgFolder))
                 {
-                    Directory.CreateDirectory(savefolder3);
+                    Directory.CreateDirectory(resultNgFolder);
                 }
 
                 // Writing runs on another task, so ClearFile can start before the files are
@@ -358,15 +356,15 @@ namespace ZenviNo
                         {
                             // File names use only hours, minutes and seconds, so two saves in the
                             // same second overwrite each other.
-                            OriginImage.WriteImage("jpg", 0, savefolder0 + "\\" + DateTime.Now.ToString("HH_mm_ss") + ".jpg");
+                            OriginImage.WriteImage("jpg", 0, originOkFolder + "\\" + DateTime.Now.ToString("HH_mm_ss") + ".jpg");
                             if (ResultImage != null && ResultImage.IsInitialized())
                             {
                                 try
                                 {
-                                    var reuiltpath = savefolder2 + "\\" + DateTime.Now.ToString("HH_mm_ss") +
+                                    var resultPath = resultOkFolder + "\\" + DateTime.Now.ToString("HH_mm_ss") +
                                                      ".jpg";
                                     var resultbitmap = HImage2RGBBitmap(ResultImage);
-                                    writeimage(resultbitmap, CheckMessage, CheckState, reuiltpath);
+                                    writeimage(resultbitmap, CheckMessage, CheckState, resultPath);
                                 }
                                 catch (Exception error)
                                 {
@@ -376,15 +374,15 @@ namespace ZenviNo
                         }
                         else
                         {
-                            OriginImage.WriteImage("jpg", 0, savefolder1 + "\\" + DateTime.Now.ToString("HH_mm_ss") + ".jpg");
+                            OriginImage.WriteImage("jpg", 0, originNgFolder + "\\" + DateTime.Now.ToString("HH_mm_ss") + ".jpg");
                             if (ResultImage != null && ResultImage.IsInitialized())
                             {
                                 try
                                 {
-                                    var reuiltpath = savefolder3 + "\\" + DateTime.Now.ToString("HH_mm_ss") +
+                                    var resultPath = resultNgFolder + "\\" + DateTime.Now.ToString("HH_mm_ss") +
                                                      ".jpg";
                                     var resultbitmap = HImage2RGBBitmap(ResultImage);
-                                    writeimage(resultbitmap, CheckMessage, CheckState, reuiltpath);
+                                    writeimage(resultbitmap, CheckMessage, CheckState, resultPath);
                                 }
                                 catch (Exception error)
                                 {
@@ -415,7 +413,6 @@ namespace ZenviNo
                 {
                     DirectoryInfo dir = new DirectoryInfo(dirs[i]);
                     DateTime time = dir.CreationTime;
-                    int t = (now - time).Days;
                     switch (savetype)
                     {
                         case savetype.day:
@@ -451,7 +448,7 @@ namespace ZenviNo
             }
         }
 
-        internal void Painrgb(HRegion painregion, double r, double g, double b)
+        internal void PaintRgb(HRegion region, double r, double g, double b)
         {
             HImage image_r = new HImage();
             HImage image_g = new HImage();
@@ -463,15 +460,15 @@ namespace ZenviNo
                 // three results become an RGB image, so the annotation shows in colour.
                 if (ResultImage.CountChannels() == 1)
                 {
-                    image_r = ResultImage.PaintRegion(painregion, r, "margin");
-                    image_g = ResultImage.PaintRegion(painregion, g, "margin");
-                    image_b = ResultImage.PaintRegion(painregion, b, "margin");
+                    image_r = ResultImage.PaintRegion(region, r, "margin");
+                    image_g = ResultImage.PaintRegion(region, g, "margin");
+                    image_b = ResultImage.PaintRegion(region, b, "margin");
                     ResultImage = image_r.Compose3(image_g, image_b);
                 }
                 else if (ResultImage.CountChannels() == 3)
                 {
                     // For a three-channel image each channel gets its own grey value in one call.
-                    ResultImage = ResultImage.PaintRegion(painregion, new HTuple(r, g, b), "margin");
+                    ResultImage = ResultImage.PaintRegion(region, new HTuple(r, g, b), "margin");
                 }
             }
             catch(Exception error)
@@ -487,7 +484,7 @@ namespace ZenviNo
                     previous.Dispose();
             }
         }
-        internal void PainrgbXLD(HXLD painxld, double r, double g, double b)
+        internal void PaintRgbXld(HXLD xld, double r, double g, double b)
         {
             HImage image_r = new HImage();
             HImage image_g = new HImage();
@@ -497,14 +494,14 @@ namespace ZenviNo
             {
                 if (ResultImage.CountChannels() == 1)
                 {
-                    image_r = ResultImage.PaintXld(painxld, r);
-                    image_g = ResultImage.PaintXld(painxld, g);
-                    image_b = ResultImage.PaintXld(painxld, b);
+                    image_r = ResultImage.PaintXld(xld, r);
+                    image_g = ResultImage.PaintXld(xld, g);
+                    image_b = ResultImage.PaintXld(xld, b);
                     ResultImage = image_r.Compose3(image_g, image_b);
                 }
                 else if (ResultImage.CountChannels() == 3)
                 {
-                    ResultImage = ResultImage.PaintXld(painxld, new HTuple(r, g, b));
+                    ResultImage = ResultImage.PaintXld(xld, new HTuple(r, g, b));
                 }
             }
             catch (Exception error)

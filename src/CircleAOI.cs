@@ -30,7 +30,7 @@ namespace ZenviNo
         [NonSerialized]
         internal HImage ResultImage;
 
-        static Thread ttt;
+        static Thread saveThread;
 
         internal double Startangle = 0.0;
         internal double Endangle = 360.0;
