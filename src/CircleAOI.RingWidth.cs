@@ -24,7 +24,7 @@ namespace ZenviNo
             res._lstEndY = new List<double>();
             // Local iconic variables 
 
-            HObject ho_ImageReduced=null, ho_ImageEmphasize=null,ho_ImageMean1=null, ho_ImageInvert = null, ho_ImageSubed = null ;
+            HObject ho_CentreRectangle=null, ho_ImageEmphasize=null,ho_ImageMean1=null, ho_ImageInvert = null, ho_ImageSubed = null ;
             HObject ho_SelectedRegions=null;
             HObject ho_RegionDilationL=null, ho_RegionDifference2=null;
             HObject ho_RegionErosion, ho_RegionDifference3=null, ho_ImageReduced1=null;
@@ -43,19 +43,19 @@ namespace ZenviNo
             HTuple hv_Width = null, hv_Height = null;
             HTuple hv_Max1 = null, hv_Row3 = null;
             HTuple hv_Column3 = null, hv_Radius3 = null, hv_StartPhi = null;
-            HTuple hv_EndPhi = null, hv_PointOrder = null, hv_wroow = new HTuple();
-            HTuple hv_wcol = new HTuple(), hv_width = new HTuple(), hv_height = new HTuple();
-            HTuple hv_Deg = new HTuple();
+            HTuple hv_EndPhi = null, hv_PointOrder = null, hv_RectRow = new HTuple();
+            HTuple hv_RectColumn = new HTuple(), hv_RectPhi = new HTuple(), hv_RectLength1 = new HTuple();
+            HTuple hv_RectLength2 = new HTuple();
             HTuple hv_Length1 = new HTuple(), hv_Length2 = new HTuple();
             HTuple hv_Number = new HTuple(), hv_i = new HTuple();
             HTuple hv_Rows = new HTuple();
-            HTuple hv_Columns = new HTuple(), hv_Row1 = new HTuple();
-            HTuple hv_Column2 = new HTuple(), hv_Row2 = new HTuple();
-            HTuple hv_Column1 = new HTuple();
+            HTuple hv_Columns = new HTuple(), hv_StartRow = new HTuple();
+            HTuple hv_StartColumn = new HTuple(), hv_EndRow = new HTuple();
+            HTuple hv_EndColumn = new HTuple();
             HTuple hv_Distance1 = new HTuple(), hv_Distance2 = new HTuple();
             HTuple hv_Info = new HTuple();
 
-            HOperatorSet.GenEmptyObj(out ho_ImageReduced);
+            HOperatorSet.GenEmptyObj(out ho_CentreRectangle);
             HOperatorSet.GenEmptyObj(out ho_ImageEmphasize);
             HOperatorSet.GenEmptyObj(out ho_ImageMean1);
             HOperatorSet.GenEmptyObj(out ho_ImageInvert);
@@ -99,12 +99,12 @@ namespace ZenviNo
             HOperatorSet.GenEmptyObj(out ho_Cross3);
             try { 
             HOperatorSet.GetImageSize(ho_Image, out hv_Width, out hv_Height);
-            ho_ImageReduced.Dispose();
+            ho_CentreRectangle.Dispose();
             // Only the centre of the image is searched. The rectangle leaves out 200 rows at the
             // top and bottom and 250 columns at each side.
-            HOperatorSet.GenRectangle1(out ho_ImageReduced, 200, 250, hv_Height - 200, hv_Width - 250);
+            HOperatorSet.GenRectangle1(out ho_CentreRectangle, 200, 250, hv_Height - 200, hv_Width - 250);
             ho_ImageReduced1.Dispose();
-            HOperatorSet.ReduceDomain(ho_Image, ho_ImageReduced, out ho_ImageReduced1);
+            HOperatorSet.ReduceDomain(ho_Image, ho_CentreRectangle, out ho_ImageReduced1);
             ho_ImageEmphasize.Dispose();
             HOperatorSet.Emphasize(ho_ImageReduced1, out ho_ImageEmphasize, 37, 37, 17);
 
@@ -255,12 +255,12 @@ namespace ZenviNo
             //------------------------------------ Generate a spoke pattern -----------
             //get the center of circle 
             HTuple centerRow = (innerRowTmp + outterRowTmp) / 2;
-            HTuple centerColum = (innerColTmp + outterColTmp) / 2;
+            HTuple centerColumn = (innerColTmp + outterColTmp) / 2;
             HTuple centerRadius = (innerRadiusTmp + outterRadiusTmp) / 2;
             HTuple ringWidth=outterRadiusTmp - innerRadiusTmp;
 
             ho_RegionClosing2.Dispose();
-            GenSpoke(out ho_RegionClosing2, centerRow, centerColum, centerRadius, ringWidth, 2, angleStart, angleEnd, angleStep,
+            GenSpoke(out ho_RegionClosing2, centerRow, centerColumn, centerRadius, ringWidth, 2, angleStart, angleEnd, angleStep,
                 out hv_Number, out hv_Info);
             ho_ConnectedRegions1.Dispose();
             // Turns each spoke region into an oriented rectangle so that its skeleton is a
@@ -268,9 +268,7 @@ namespace ZenviNo
             HOperatorSet.ShapeTrans(ho_RegionClosing2, out ho_ConnectedRegions1, "rectangle2");
             // hv_Number from GenSpoke is replaced by the real object count.
             HOperatorSet.CountObj(ho_ConnectedRegions1, out hv_Number);
-            HTuple end_val170 = hv_Number;
-            HTuple step_val170 = 1;
-                for (hv_i = 1; hv_i.Continue(end_val170, step_val170); hv_i = hv_i.TupleAdd(step_val170))
+                for (hv_i = 1; hv_i.Continue(hv_Number, 1); hv_i = hv_i.TupleAdd(1))
                 {
                 ho_SelectedRegions.Dispose();
                 HOperatorSet.SelectObj(ho_ConnectedRegions1, out ho_SelectedRegions, hv_i);
@@ -280,91 +278,83 @@ namespace ZenviNo
                 // Clips the spoke's centre line to the ring region. What remains is the spoke's
                 // crossing of the ring.
                 HOperatorSet.Intersection(ho_ConnectedRegions19, ho_RegionOpening, out ho_ImageReduced2);
-                    HOperatorSet.SmallestRectangle2(ho_ImageReduced2, out HTuple wroow, out HTuple wcol,
-                    out HTuple width, out HTuple height, out HTuple Deg);
-                // SmallestRectangle2 returns half lengths, so doubling gives the full length of
-                // the shorter side.
-                HTuple shortwidth = height* 2; 
+                    HOperatorSet.SmallestRectangle2(ho_ImageReduced2, out HTuple row, out HTuple column,
+                    out HTuple phi, out HTuple length1, out HTuple length2);
+                // SmallestRectangle2 returns half lengths, so doubling Length1 gives the full
+                // length of the crossing.
+                HTuple crossingLength = length1 * 2;
 
                 HOperatorSet.GetRegionPoints(ho_ImageReduced2, out hv_Rows, out hv_Columns);
                     // An empty crossing falls back to (0,0) points, so the distance calls below
                     // still get values. That spoke is still added to the lists.
-                    if ((int)(new HTuple(((new HTuple(hv_Rows.TupleLength()))).TupleNotEqual(0))) != 0)
+                    if (hv_Rows.TupleLength() != 0)
                     {
-                        hv_Row1 = hv_Rows.TupleSelect(0);
-                        hv_Column2 = hv_Columns.TupleSelect(0);
-                        hv_Row2 = hv_Rows.TupleSelect((new HTuple(hv_Rows.TupleLength())) - 1);
-                        hv_Column1 = hv_Columns.TupleSelect((new HTuple(hv_Rows.TupleLength())) - 1);
+                        hv_StartRow = hv_Rows.TupleSelect(0);
+                        hv_StartColumn = hv_Columns.TupleSelect(0);
+                        hv_EndRow = hv_Rows.TupleSelect(hv_Rows.TupleLength() - 1);
+                        hv_EndColumn = hv_Columns.TupleSelect(hv_Rows.TupleLength() - 1);
                     }
                     else
                     {
-                        hv_Row1 = 0;
-                        hv_Column2 = 0;
-                        hv_Row2 = 0;
-                        hv_Column1 = 0;
+                        hv_StartRow = 0;
+                        hv_StartColumn = 0;
+                        hv_EndRow = 0;
+                        hv_EndColumn = 0;
                     }
-                    HOperatorSet.DistancePp(centerRow, centerColum, hv_Row1, hv_Column2, out hv_Distance1
+                    HOperatorSet.DistancePp(centerRow, centerColumn, hv_StartRow, hv_StartColumn, out hv_Distance1
                 );
 
-                HOperatorSet.DistancePp(centerRow, centerColum, hv_Row2, hv_Column1, out hv_Distance2
+                HOperatorSet.DistancePp(centerRow, centerColumn, hv_EndRow, hv_EndColumn, out hv_Distance2
                 );
                     // Swaps the ends so the start point is always the one nearer the centre, which
                     // is the inner edge.
-                    if ((int)(new HTuple(hv_Distance1.TupleGreater(hv_Distance2))) != 0)
+                    if ((int)hv_Distance1.TupleGreater(hv_Distance2) != 0)
                     {
-                        hv_Row1 = hv_Rows.TupleSelect((new HTuple(hv_Rows.TupleLength())) - 1);
-                        hv_Column2 = hv_Columns.TupleSelect((new HTuple(hv_Rows.TupleLength())) - 1);
-                        hv_Row2 = hv_Rows.TupleSelect(0);
-                        hv_Column1 = hv_Columns.TupleSelect(0);
+                        hv_StartRow = hv_Rows.TupleSelect(hv_Rows.TupleLength() - 1);
+                        hv_StartColumn = hv_Columns.TupleSelect(hv_Rows.TupleLength() - 1);
+                        hv_EndRow = hv_Rows.TupleSelect(0);
+                        hv_EndColumn = hv_Columns.TupleSelect(0);
                     }
                     ho_Cross2.Dispose();
-                    HOperatorSet.GenCrossContourXld(out ho_Cross2, hv_Row1, hv_Column2, 26, (new HTuple(90)).TupleRad()
+                    HOperatorSet.GenCrossContourXld(out ho_Cross2, hv_StartRow, hv_StartColumn, 26, (new HTuple(90)).TupleRad()
                         );
                     ho_Cross3.Dispose();
-                    HOperatorSet.GenCrossContourXld(out ho_Cross3, hv_Row2, hv_Column1, 26, (new HTuple(90)).TupleRad()
+                    HOperatorSet.GenCrossContourXld(out ho_Cross3, hv_EndRow, hv_EndColumn, 26, (new HTuple(90)).TupleRad()
                         );
                 // All values stored per spoke are scaled by ratio. The list index matches the
                 // spoke order.
-                double ringWidth1 = shortwidth[0].D * ratio;
-                double X = hv_Column2[0].D * ratio;
-                double Y = hv_Row1[0].D * ratio;
-                double EndColumn = hv_Column1[0].D * ratio;
-                double EndRow = hv_Row2[0].D * ratio;
-        
-
-                res._lstRingWidth.Add(ringWidth1);
-                    res._lstStartX.Add(X);
-                    res._lstStartY.Add(Y);
-                    res._lstEndX.Add(EndColumn);
-                    res._lstEndY.Add(EndRow);
+                res._lstRingWidth.Add(crossingLength[0].D * ratio);
+                    res._lstStartX.Add(hv_StartColumn[0].D * ratio);
+                    res._lstStartY.Add(hv_StartRow[0].D * ratio);
+                    res._lstEndX.Add(hv_EndColumn[0].D * ratio);
+                    res._lstEndY.Add(hv_EndRow[0].D * ratio);
                 }
 
             //max min ... find the rings
             ho_ImageReduced2.Dispose();
             // Clips all spokes at once, giving one crossing region and one rectangle per spoke.
             HOperatorSet.Intersection(ho_ConnectedRegions1, ho_RegionOpening, out ho_ImageReduced2);
-            HOperatorSet.SmallestRectangle2(ho_ImageReduced2, out hv_wroow, out hv_wcol, out hv_width,
-             out hv_height, out hv_Deg);
+            HOperatorSet.SmallestRectangle2(ho_ImageReduced2, out hv_RectRow, out hv_RectColumn, out hv_RectPhi,
+             out hv_RectLength1, out hv_RectLength2);
 
-            HTuple lengthMeasured = hv_height * 2;
+            HTuple lengthMeasured = hv_RectLength1 * 2;
 
-            // Despite the Idx names, these hold width values, not indices.
-            HOperatorSet.TupleMax(lengthMeasured, out HTuple maxRingWidthIdx);
-            HOperatorSet.TupleMin(lengthMeasured, out HTuple minRingWidthIdx);
+            HOperatorSet.TupleMax(lengthMeasured, out HTuple maxRingWidth);
+            HOperatorSet.TupleMin(lengthMeasured, out HTuple minRingWidth);
 
-            HOperatorSet.TupleMean(lengthMeasured, out HTuple meanRingWidthIdx);
+            HOperatorSet.TupleMean(lengthMeasured, out HTuple meanRingWidth);
 
             // Ascending sort: the first index is the narrowest spoke and the last is the widest.
             HOperatorSet.TupleSortIndex(lengthMeasured, out HTuple indices);
-            var mIdx = indices.TupleSelect(0);
-            var mIdx1 = indices.TupleSelect(new HTuple(indices.TupleLength()) - 1);//Index represents the number of the hole
+            var narrowestIdx = indices.TupleSelect(0);
+            var widestIdx = indices.TupleSelect(indices.TupleLength() - 1);//Index represents the number of the hole
 
             ho_ConnectedRegions19.Dispose();
             // SelectObj counts from 1 and the tuple indices count from 0, hence +1.
-            HOperatorSet.SelectObj(ho_ImageReduced2, out ho_ConnectedRegions19, mIdx + 1);
+            HOperatorSet.SelectObj(ho_ImageReduced2, out ho_ConnectedRegions19, narrowestIdx + 1);
             
             ho_SelectedRegions20.Dispose();
-            HOperatorSet.SelectObj(ho_ImageReduced2, out ho_SelectedRegions20, mIdx1 + 1);
+            HOperatorSet.SelectObj(ho_ImageReduced2, out ho_SelectedRegions20, widestIdx + 1);
 
             // Drawing happens only while the CircleAOI dialog is shown.
             if (UI_CircleAOI.Instance.Visible)
@@ -378,7 +368,7 @@ namespace ZenviNo
                 UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_SelectedRegions20, "red");
                 UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_ConnectedRegions19, "orange");
             }
-            ho_ImageReduced.Dispose();
+            ho_CentreRectangle.Dispose();
             ho_ImageEmphasize.Dispose();
             ho_ImageReduced1.Dispose();
             ho_ImageMean1.Dispose();
@@ -611,12 +601,12 @@ namespace ZenviNo
             }
             try
             {
-                HRegion regionclac = new HRegion();
-                HRegion filterclacex = new HRegion();
+                HRegion darkRegion = new HRegion();
+                HRegion spots = new HRegion();
                 // Dark pixels from 0 to DustThreshold count as dirt.
-                regionclac = img.Threshold(0, DustThreshold);
+                darkRegion = img.Threshold(0, DustThreshold);
 
-                filterclacex = regionclac.Connection();
+                spots = darkRegion.Connection();
 
                 // The Erosion setting is used here as the minimum contour length of a spot. A
                 // value of 0 is replaced by 40 and written back into the project parameters.
@@ -625,19 +615,18 @@ namespace ZenviNo
 
 
                 // Only spots whose contour is at least that long are reported.
-                filterclacex = filterclacex.SelectShape("contlength", "and",
+                spots = spots.SelectShape("contlength", "and",
                                                         Project.Instance.CirAOIPara.Erosion, 9999999);
-                int cnt = filterclacex.CountObj();
-                HTuple ho_Rows = new HTuple();
-                HTuple ho_Columns = new HTuple();
-                HTuple ho_Area = new HTuple();
+                int cnt = spots.CountObj();
+                HTuple hv_Rows = new HTuple();
+                HTuple hv_Columns = new HTuple();
+                HTuple hv_Lengths = new HTuple();
                 if (cnt > 0)
                 {
                     islack = false;
-                    // ho_Area holds contour lengths, not areas. These are the sizes shown in the
-                    // labels.
-                    ho_Area = filterclacex.Contlength();
-                    filterclacex.AreaCenter(out ho_Rows, out ho_Columns);
+                    // The contour lengths are the sizes shown in the labels.
+                    hv_Lengths = spots.Contlength();
+                    spots.AreaCenter(out hv_Rows, out hv_Columns);
 
                 }
                 for (int i = 0; i < cnt; i++)
@@ -647,17 +636,17 @@ namespace ZenviNo
                         // The label text means dirt size. Labels start at row 60 and are spaced 20
                         // px apart, one line per spot.
                         UI_CircleAOI.Instance.hWindow_Final1.Dispstr((60 + i * 20), 0, "red", 20, "宋体",
-                                                                     "脏污大小：" + ho_Area[i].D.ToString("0"));
-                        UI_CircleAOI.Instance.hWindow_Final1.DispObj(filterclacex.SelectObj(i + 1), "red");
+                                                                     "脏污大小：" + hv_Lengths[i].D.ToString("0"));
+                        UI_CircleAOI.Instance.hWindow_Final1.DispObj(spots.SelectObj(i + 1), "red");
                     }
                     else
                     {
-                        base.GetImageWindowControl().hwc_imageWindow.DispObj(filterclacex.SelectObj(i + 1), "red");
+                        base.GetImageWindowControl().hwc_imageWindow.DispObj(spots.SelectObj(i + 1), "red");
                     }
 
                     // Each spot is added as its own output parameter named for dirt, so the output
                     // gets one entry per spot.
-                    AddOutPutParam("脏污", DataType.HRegion.ToString(), filterclacex.SelectObj(i + 1));
+                    AddOutPutParam("脏污", DataType.HRegion.ToString(), spots.SelectObj(i + 1));
                 }
                 return islack;
             }
