@@ -140,7 +140,7 @@ namespace ZenviNo
                 starvedbool4 = checkestarved(re);
                 // This is a diameter in ratio units, radius × 2 × ratio. Radius 250 px at ratio 5
                 // gives 2500.
-                BMdila = (double)(hv_Radius * ratio * 2);//2022 11 11 添加
+                BMdila = hv_Radius * ratio * 2;//2022 11 11 添加
 
                 ho_Contours.Dispose();
                 HOperatorSet.GenCrossContourXld(out ho_Contours, hv_Row, hv_Column, 36, 0.785398);
@@ -216,7 +216,7 @@ namespace ZenviNo
                 // The border contour is replaced by a filled circle from the fit. This circle is
                 // what is drawn and sent as the outer outline.
                 HOperatorSet.GenCircle(out ho_CircleO, hv_RowCirO, hv_ColumnCirO, hv_RadiusCO);
-                PGdila = (double)(hv_RadiusCO * ratio * 2);
+                PGdila = hv_RadiusCO * ratio * 2;
                 ho_ContourCirO.Dispose();
                 HOperatorSet.GenCrossContourXld(out ho_ContourCirO, hv_RowCirO, hv_ColumnCirO,
                     36, 0.785398);
@@ -226,7 +226,7 @@ namespace ZenviNo
                 // The centre distance is taken in pixels, then scaled by ratio like the diameters,
                 // so all three values share one unit.
                 HOperatorSet.DistancePp(hv_Row, hv_Column, hv_RowCirO, hv_ColumnCirO, out hv_Var);
-                BMPGdis = (double)(hv_Var * ratio);
+                BMPGdis = hv_Var * ratio;
                 //显示部分
                 if (UI_CircleAOI.Instance.Visible)
                 {
@@ -243,7 +243,7 @@ namespace ZenviNo
                         if (showXld)
                             UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_CircleO, "green");
                     }
-                    PCirdila = (double)(hv_Var * ratio);
+                    PCirdila = hv_Var * ratio;
                     // The /1000 turns ratio units into the mm shown. 2500 becomes 2.5.
                     UI_CircleAOI.Instance.cNumeric7.Value = Math.Round((double)hv_Var * ratio/1000, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric14.Value = Math.Round((double)hv_Circularity, 5).ToString();
@@ -295,26 +295,26 @@ namespace ZenviNo
 
 
                 //这里都是放CORE中的  拿来做通讯输出与显示　
-                HRegion debugImg = new HRegion(ho_RegionTrans);
-                HXLD debugXLD = new HXLD(ho_Contours);
-                HXLD debugXLD1 = new HXLD(ho_ContourCirO);
-                HRegion debugpieN = new HRegion(ho_CircleO);
+                HRegion innerRegion = new HRegion(ho_RegionTrans);
+                HXLD innerCross = new HXLD(ho_Contours);
+                HXLD outerCross = new HXLD(ho_ContourCirO);
+                HRegion outerCircle = new HRegion(ho_CircleO);
 
                 // The outline outputs are added only when their display flag is set. Later steps
                 // that read them must allow for them being absent.
                 if (Showcircleo)
                 {
-                    base.AddOutPutParam("外圆圆心", DataType.发送图片XLD1.ToString(), debugXLD1);
-                    base.AddOutPutParam("内圆圆心", DataType.发送图片XLD2.ToString(), debugXLD);
+                    base.AddOutPutParam("外圆圆心", DataType.发送图片XLD1.ToString(), outerCross);
+                    base.AddOutPutParam("内圆圆心", DataType.发送图片XLD2.ToString(), innerCross);
                 }
 
                 if (showXld)
                 {
-                    base.AddOutPutParam("内圆轮廓", DataType.发送图片Region1.ToString(), debugImg);
-                    base.AddOutPutParam("外圆轮廓", DataType.发送图片Region2.ToString(), debugpieN);
+                    base.AddOutPutParam("内圆轮廓", DataType.发送图片Region1.ToString(), innerRegion);
+                    base.AddOutPutParam("外圆轮廓", DataType.发送图片Region2.ToString(), outerCircle);
                 }
-                PaintRgb(debugImg, 0, 255, 0);//内圆改为绿色
-                PaintRgb(debugpieN, 0, 0, 255);//外圆改为蓝色
+                PaintRgb(innerRegion, 0, 255, 0);//内圆改为绿色
+                PaintRgb(outerCircle, 0, 0, 255);//外圆改为蓝色
 
                 //返回的结果
                 result.circleCenterDist = hv_Var * ratio;
