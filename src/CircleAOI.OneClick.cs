@@ -41,7 +41,7 @@ namespace ZenviNo
                 HTuple hv_Radius1 = new HTuple(), hv_StartPhi1 = new HTuple();
                 HTuple hv_EndPhi1 = new HTuple(), hv_PointOrder1 = new HTuple();
                 HTuple hv_circulatity = new HTuple(), hv_circulatity1 = new HTuple();
-                HTuple hv_Distime = new HTuple();
+                HTuple hv_Distance = new HTuple();
                 //Intialize the Empty Objects
                 HOperatorSet.GenEmptyObj(out ho_Image1);
                 HOperatorSet.GenEmptyObj(out ho_ImageInvert1);
@@ -155,11 +155,11 @@ namespace ZenviNo
                 outcirclecol = hv_Column;
                 outcircleradiu = hv_Radius;
                 outcirclemeandis = hv_Radius * ratio * 2;
-                hv_Distime.Dispose();
+                hv_Distance.Dispose();
                 // Centre offset in pixels between the outer fit (Row, Column) and the inner fit
                 // (Row1, Column1).
-                HOperatorSet.DistancePp(hv_Row, hv_Column, hv_Row1, hv_Column1, out hv_Distime);
-                ccircledistance5 = hv_Distime * ratio;
+                HOperatorSet.DistancePp(hv_Row, hv_Column, hv_Row1, hv_Column1, out hv_Distance);
+                ccircledistance5 = hv_Distance * ratio;
 
                 #region 界面设置参数
 
@@ -187,7 +187,7 @@ namespace ZenviNo
                     UI_CircleAOI.Instance.cNumeric17.Value = Math.Round(hv_circulatity1.D, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric8.Value = Math.Round((double)hv_Radius1 * 2 * ratio / 1000, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric9.Value = Math.Round(hv_circulatity.D, 5).ToString();
-                    UI_CircleAOI.Instance.cNumeric15.Value = Math.Round((double)hv_Distime * ratio / 1000, 5).ToString();
+                    UI_CircleAOI.Instance.cNumeric15.Value = Math.Round((double)hv_Distance * ratio / 1000, 5).ToString();
                 }
 #endregion
                 #region 全局显示
@@ -212,29 +212,19 @@ namespace ZenviNo
 
                 #region 输出参数
                 AddOutPutParam("外圆孔径", DataType.Float.ToString(), Math.Round((double)hv_Radius * 2 * ratio / 1000, 5));
-                AddOutPutParam("同心距", DataType.Float.ToString(), Math.Round((double)hv_Distime * ratio / 1000, 5));
-                AddOutPutParam("外圆相似度", DataType.Float.ToString(), Math.Round((double)outcirclecirus, 5));
+                AddOutPutParam("同心距", DataType.Float.ToString(), Math.Round((double)hv_Distance * ratio / 1000, 5));
+                AddOutPutParam("外圆相似度", DataType.Float.ToString(), Math.Round(outcirclecirus, 5));
                 AddOutPutParam("内圆孔径", DataType.Float.ToString(), Math.Round((double)hv_Radius1 * 2 * ratio / 1000, 5));
-                AddOutPutParam("内圆相似度", DataType.Float.ToString(), Math.Round((double)intcirclecirus, 5));
+                AddOutPutParam("内圆相似度", DataType.Float.ToString(), Math.Round(intcirclecirus, 5));
                 #region 显示在主窗口
-                string sss = string.Empty;
                 // The display line fields are separated by semicolons. The first field goes 100,
                 // 120, 140, 160, 180 across the five lines, so each line's value differs from the
                 // previous one by 20. Keep that step when adding or reordering lines.
-                sss = 100.ToString() + ";" + 0 + ";" + "green" + ";" + 20 + ";" + string.Empty + "外圆孔径：" + Math.Round((double)hv_Radius * 2 * ratio / 1000, 5) + "mm";
-                AddOutPutParam("显示外圆孔径", DataType.String.ToString(), sss);
-                string sss1 = string.Empty;
-                sss1 = 120.ToString() + ";" + 0 + ";" + "green" + ";" + 20 + ";" + string.Empty + "同心距：" + Math.Round((double)hv_Distime * ratio / 1000, 5) + "mm";
-                AddOutPutParam("显示圆心距", DataType.String.ToString(), sss1);
-                string sss2 = string.Empty;
-                sss2 = 140.ToString() + ";" + 0 + ";" + "green" + ";" + 20 + ";" + string.Empty + "外圆圆度：" + Math.Round((double)outcirclecirus, 5);
-                AddOutPutParam("显示外圆圆度", DataType.String.ToString(), sss2);
-                string sss3 = string.Empty;
-                sss3 = 160.ToString() + ";" + 0 + ";" + "green" + ";" + 20 + ";" + string.Empty + "内圆孔径：" + Math.Round((double)hv_Radius1 * 2 * ratio / 1000, 5) + "mm";
-                AddOutPutParam("显示内圆孔径", DataType.String.ToString(), sss3);
-                string sss4 = string.Empty;
-                sss4 = 180.ToString() + ";" + 0 + ";" + "green" + ";" + 20 + ";" + string.Empty + "内圆圆度：" + Math.Round((double)intcirclecirus, 5);
-                AddOutPutParam("显示内圆圆度", DataType.String.ToString(), sss4);
+                AddOutPutParam("显示外圆孔径", DataType.String.ToString(), "100;0;green;20;外圆孔径：" + Math.Round((double)hv_Radius * 2 * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示圆心距", DataType.String.ToString(), "120;0;green;20;同心距：" + Math.Round((double)hv_Distance * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示外圆圆度", DataType.String.ToString(), "140;0;green;20;外圆圆度：" + Math.Round(outcirclecirus, 5));
+                AddOutPutParam("显示内圆孔径", DataType.String.ToString(), "160;0;green;20;内圆孔径：" + Math.Round((double)hv_Radius1 * 2 * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示内圆圆度", DataType.String.ToString(), "180;0;green;20;内圆圆度：" + Math.Round(intcirclecirus, 5));
                 #endregion
 
                 #region 对应产品界面显示
@@ -243,7 +233,7 @@ namespace ZenviNo
                 if (intcirclerow > 0 && outcirclerow > 0 && intcirclecol > 0 && outcirclecol > 0)
                 {
                     // Recomputes the centre offset from the stored coordinates. It equals
-                    // hv_Distime, but this value is in ratio units without the /1000.
+                    // hv_Distance, but this value is in ratio units without the /1000.
                     double distance = (intcirclerow - outcirclerow) * (intcirclerow - outcirclerow) + (intcirclecol - outcirclecol) * (intcirclecol - outcirclecol);
                     double circledis = Math.Sqrt(distance);
                     result.circleCenterDist = circledis * ratio;
@@ -261,22 +251,22 @@ namespace ZenviNo
                 // These wrappers are created from the HALCON objects before the originals are
                 // disposed in the cleanup below, and they are what goes to the outputs and
                 // PaintRgb.
-                HXLD hxld1 = new HXLD(ho_Cross), hxld2 = new HXLD(ho_Cross1);
-                HRegion hreg1 = new HRegion(ho_RegionOpening1), hreg2 = new HRegion(ho_RegionOpening);
+                HXLD innerCross = new HXLD(ho_Cross), outerCross = new HXLD(ho_Cross1);
+                HRegion outerRegion = new HRegion(ho_RegionOpening1), innerRegion = new HRegion(ho_RegionOpening);
                 if (showBing)
                 {
-                    AddOutPutParam("外胶体", DataType.Region.ToString(), hreg1);
-                    AddOutPutParam("内胶体", DataType.Region.ToString(), hreg2);
+                    AddOutPutParam("外胶体", DataType.Region.ToString(), outerRegion);
+                    AddOutPutParam("内胶体", DataType.Region.ToString(), innerRegion);
                 }
                 if (Showcircleo)
                 {
-                    AddOutPutParam("内圆圆心", DataType.XLD.ToString(), hxld1);
-                    AddOutPutParam("外圆圆心", DataType.XLD.ToString(), hxld2);
+                    AddOutPutParam("内圆圆心", DataType.XLD.ToString(), innerCross);
+                    AddOutPutParam("外圆圆心", DataType.XLD.ToString(), outerCross);
                 }
                 // The outer region is painted green (0,255,0) and the inner region yellow
                 // (255,255,0).
-                PaintRgb(hreg1, 0, 255, 0);
-                PaintRgb(hreg2, 255, 255, 0);
+                PaintRgb(outerRegion, 0, 255, 0);
+                PaintRgb(innerRegion, 255, 255, 0);
                 #endregion
                 #region 资源清理
                 // Cleanup runs only on the success path, after every output has been added.
@@ -312,7 +302,7 @@ namespace ZenviNo
                 hv_PointOrder1.Dispose();
                 hv_circulatity.Dispose();
                 hv_circulatity1.Dispose();
-                hv_Distime.Dispose();
+                hv_Distance.Dispose();
                 #endregion
             }
             catch (Exception ex)
