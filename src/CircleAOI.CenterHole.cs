@@ -272,24 +272,12 @@ namespace ZenviNo
                 AddOutPutParam("外圆孔径", DataType.Float.ToString(), Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5));
                 AddOutPutParam("内圆孔径", DataType.Float.ToString(), Math.Round((double)hv_Radius * 2 * ratio / 1000, 5));
 
-                string print1 = string.Empty;
                 // The overlay text is built from semicolon-separated fields. The first field steps
                 // 100, 120, 140 for the three lines, which keeps them 20 apart with size 20 so
                 // they do not overlap.
-                print1 = (100.ToString())
-                                + ";" + (0.ToString())
-                                + ";green;" + (20.ToString()) + ";" + string.Empty + "同心距：" + Math.Round(((double)hv_Var * ratio / 1000), 5).ToString() + "mm";
-                AddOutPutParam("显示圆心距", DataType.String.ToString(), print1);
-                string print2 = string.Empty;
-                print2 = (120.ToString())
-                                + ";" + (0.ToString())
-                                + ";green;" + (20.ToString()) + ";" + string.Empty + "外圆孔径：" + Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5).ToString() + "mm";
-                AddOutPutParam("显示外圆孔径", DataType.String.ToString(), print2);
-                string print3 = string.Empty;
-                print3 = (140.ToString())
-                                + ";" + (0.ToString())
-                                + ";green;" + (20.ToString()) + ";" + string.Empty + "内圆孔径：" + Math.Round((double)hv_Radius * 2 * ratio / 1000, 5).ToString() + "mm";
-                AddOutPutParam("显示内圆孔径", DataType.String.ToString(), print3);
+                AddOutPutParam("显示圆心距", DataType.String.ToString(), "100;0;green;20;同心距：" + Math.Round((double)hv_Var * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示外圆孔径", DataType.String.ToString(), "120;0;green;20;外圆孔径：" + Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示内圆孔径", DataType.String.ToString(), "140;0;green;20;内圆孔径：" + Math.Round((double)hv_Radius * 2 * ratio / 1000, 5) + "mm");
 
 
 

@@ -452,7 +452,6 @@ namespace ZenviNo
         {
             try
             {
-                bool sign = true;
                 if (unitCell == null)
                 {
                     unitCell = GetJoeName();
@@ -591,7 +590,7 @@ namespace ZenviNo
                     else
                         outcirclemindis = (double)sender6; //外圆最小直径
                 }
-                return sign;
+                return true;
             }
             catch
             {
@@ -685,12 +684,12 @@ namespace ZenviNo
                     }
                     // Inspection4 hides tabPage4. Remove does nothing if the page is not present.
                     UI_CircleAOI.Instance.tabControl1.TabPages.Remove(UI_CircleAOI.Instance.tabPage4);
-                    foreach (Cthread jj in Project.Instance.curEngine.L_jobList)
+                    foreach (Cthread job in Project.Instance.curEngine.L_jobList)
                     {
                         //只关联当前工程线程，方便复制工程
-                        if (jj.ProjectInfo.ProjectID == base.ModuleParam.ProjectID)
+                        if (job.ProjectInfo.ProjectID == base.ModuleParam.ProjectID)
                         {
-                            foreach (ToolBase tool in jj.L_toolList)
+                            foreach (ToolBase tool in job.L_toolList)
                             {
                                 // A name already listed by an earlier opening is not added again.
                                 if (tool.ModuleParam.PluginName.StartsWith("圆形测量") && !UI_CircleAOI.Instance.cComboBox2.Items.Contains(tool.ModuleParam.ModuleName))
@@ -770,16 +769,16 @@ namespace ZenviNo
                 HImage Cresult2;
                 HRegion regions;
                 HRegion MergedRegions1;
-                HRegion Halcons;
+                HRegion FilledGaps;
                 HRegion FillImage1;
                 HRegion Open;
                 HRegion SelectedRegions;
                 HRegion Outercircle;
                 HXLDCont Outcontour;
-                HXLDCont Paintlens;
+                HXLDCont OuterCross;
                 HRegion ErosionImage1;
                 HXLDCont Outcontour1;
-                HXLDCont Paintlens1;
+                HXLDCont InnerCross;
 
                 // The image is inverted first, so the hole and edge areas that were dark become
                 // bright. All later thresholds and region steps work on this inverted image.
@@ -817,14 +816,14 @@ namespace ZenviNo
                 // The convex hull of the whole region. The difference with the region on the next
                 // line leaves the concave gaps, which are where the hole shows as missing area.
                 MergedRegions1 = regions.ShapeTrans("convex");
-                HRegion erroImage = MergedRegions1.Difference(regions);
+                HRegion GapRegions = MergedRegions1.Difference(regions);
                 // Filling closes the gap regions into solid blobs so that the opening below does
                 // not break them apart.
-                Halcons = erroImage.FillUp();
+                FilledGaps = GapRegions.FillUp();
                 // An opening with radius 25.5 removes any blob narrower than about 51 pixels. Only
                 // hole-sized areas survive. A hole smaller than that disappears, and the max_area
                 // selection then gets no candidates.
-                HRegion BlobImage = Halcons.OpeningCircle(25.5);
+                HRegion BlobImage = FilledGaps.OpeningCircle(25.5);
                 HRegion ConnectedRegions = BlobImage.Connection();
                 // "max_area" with 70 keeps only the largest blob, and only if its area is at least
                 // 70% of the largest. With several equal blobs, more than one can stay. The outer
@@ -840,18 +839,18 @@ namespace ZenviNo
                 Outcontour.FitEllipseContourXld("fitzgibbon", -1, 0, 0, 200, 3, 2, out HTuple out_circlerow, out HTuple out_circlecol, out _, out _, out _, out _, out _, out _);
                 using (new HDevDisposeHelper())
                 {
-                    Paintlens = new HXLDCont();
+                    OuterCross = new HXLDCont();
                     // A 36-pixel cross at 45 degrees marks the fitted outer centre for display.
                     // HDevDisposeHelper releases the temporary HTuple objects created inside the
                     // block.
-                    Paintlens.GenCrossContourXld((HTuple)out_circlerow, (HTuple)out_circlecol, 36, (new HTuple(45)).TupleRad());
+                    OuterCross.GenCrossContourXld(out_circlerow, out_circlecol, 36, (new HTuple(45)).TupleRad());
                 }
                 // The outer circle is shrunk by 15.5 pixels before intersecting with the full
                 // region. This keeps the outer rim out of the inner-circle search. An outer radius
                 // below about 16 pixels leaves an empty region.
                 HRegion ErodedCircle = Outercircle.ErosionCircle(15.5);
-                HRegion InnerCircleX = ErodedCircle.Intersection(regions);
-                FillImage1 = InnerCircleX.FillUp();
+                HRegion InnerRegion = ErodedCircle.Intersection(regions);
+                FillImage1 = InnerRegion.FillUp();
                 // The opening with 15.5 drops thin remnants from the intersection. The convex hull
                 // after it smooths the remaining inner body before the final shrink.
                 Open = FillImage1.OpeningCircle(15.5);
@@ -867,10 +866,10 @@ namespace ZenviNo
                     out _, out _, out _, out _, out _, out _);
                 using (new HDevDisposeHelper())
                 {
-                    Paintlens1 = new HXLDCont();
+                    InnerCross = new HXLDCont();
                     // A display cross for the inner centre, the same size and angle as the outer
                     // marker.
-                    Paintlens1.GenCrossContourXld(inCircleY, inCircleX, 36, (new HTuple(45)).TupleRad());
+                    InnerCross.GenCrossContourXld(inCircleY, inCircleX, 36, (new HTuple(45)).TupleRad());
                 }
             }
         }
