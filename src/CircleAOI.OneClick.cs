@@ -17,7 +17,7 @@ namespace ZenviNo
     {
         #region 函数
         #region CircleAOI
-        internal Result Inspection7(HImage hImage, double ratio)
+        internal Result Inspection5(HImage hImage, double ratio)
         {
             DelectOutput();
             Result result = new Result();

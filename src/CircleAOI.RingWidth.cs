@@ -14,7 +14,7 @@ namespace ZenviNo
         /// results are multiplied by ratio, so ratio is the output unit per pixel. On any exception
         /// the partly filled res is still returned.
         /// </summary>
-        private Result Inspection2(HImage ho_Image, double angleStart, double angleEnd, double angleStep, double ratio)
+        private Result Inspection1(HImage ho_Image, double angleStart, double angleEnd, double angleStep, double ratio)
         {
             Result res=new Result();
             res._lstRingWidth = new List<double>();

@@ -95,7 +95,7 @@ namespace ZenviNo
                     switch (Checktype)
                     {
                         case Inspectiontype.Inspection1:                                                          //检测方式1
-                            commonResult.Circleresult = Inspection2(Image, Startangle, Endangle, Stepangle, Scalepix);
+                            commonResult.Circleresult = Inspection1(Image, Startangle, Endangle, Stepangle, Scalepix);
                             commonResult.Circleresults.Add(commonResult.Circleresult);
 
                             // Measurements are converted only when a radius above zero was found;
@@ -155,7 +155,7 @@ namespace ZenviNo
                                 Runexstate = false;
                             break;
                         case Inspectiontype.Inspection5:
-                            commonResult.Circleresult = Inspection7(Image, Scalepix);
+                            commonResult.Circleresult = Inspection5(Image, Scalepix);
                             if (commonResult.Circleresult.innerCircleRadius > 0)
                             {
                                 commonResult.Distance = Math.Round(commonResult.Circleresult.circleCenterDist / Scalepix, 5);
