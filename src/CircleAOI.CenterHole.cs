@@ -32,7 +32,7 @@ namespace ZenviNo
                 HTuple hv_MinArea = new HTuple(), hv_Row = new HTuple(), hv_Column = new HTuple();
                 HTuple hv_MinArea1 = new HTuple();
                 HTuple hv_Circularity = new HTuple(), hv_Radius = new HTuple(), hv_CircularityCO = new HTuple();
-                HTuple hv_Var = new HTuple();
+                HTuple hv_Distance = new HTuple();
                 HTuple hv_ContourCountO = new HTuple(), hv_ContourXi = new HTuple();
                 HTuple hv_ContourYi = new HTuple(), hv_ContourX = new HTuple(), hv_ContourY = new HTuple();
                 HTuple hv_RowCirO = new HTuple(), hv_ColumnCirO = new HTuple(), hv_RadiusCO = new HTuple();
@@ -222,11 +222,11 @@ namespace ZenviNo
                     36, 0.785398);
 
                 ////——————————————— —外圆运算完成，计算距离 距离单位为 um 做与直径一样的转换用 与X Y方向一致——————————————————
-                hv_Var.Dispose();
+                hv_Distance.Dispose();
                 // The centre distance is taken in pixels, then scaled by ratio like the diameters,
                 // so all three values share one unit.
-                HOperatorSet.DistancePp(hv_Row, hv_Column, hv_RowCirO, hv_ColumnCirO, out hv_Var);
-                BMPGdis = hv_Var * ratio;
+                HOperatorSet.DistancePp(hv_Row, hv_Column, hv_RowCirO, hv_ColumnCirO, out hv_Distance);
+                BMPGdis = hv_Distance * ratio;
                 //显示部分
                 if (UI_CircleAOI.Instance.Visible)
                 {
@@ -243,9 +243,9 @@ namespace ZenviNo
                         if (showXld)
                             UI_CircleAOI.Instance.hWindow_Final1.DispObj(ho_CircleO, "green");
                     }
-                    PCirdila = hv_Var * ratio;
+                    PCirdila = hv_Distance * ratio;
                     // The /1000 turns ratio units into the mm shown. 2500 becomes 2.5.
-                    UI_CircleAOI.Instance.cNumeric7.Value = Math.Round((double)hv_Var * ratio/1000, 5).ToString();
+                    UI_CircleAOI.Instance.cNumeric7.Value = Math.Round((double)hv_Distance * ratio/1000, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric14.Value = Math.Round((double)hv_Circularity, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric11.Value = Math.Round((double)hv_CircularityCO, 5).ToString();
                     UI_CircleAOI.Instance.cNumeric10.Value = Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5).ToString();
@@ -268,14 +268,14 @@ namespace ZenviNo
                 }
 
                 // These three values match the display values and are rounded to 5 decimals in mm.
-                AddOutPutParam("同心距", DataType.Float.ToString(), Math.Round((double)hv_Var * ratio / 1000, 5));
+                AddOutPutParam("同心距", DataType.Float.ToString(), Math.Round((double)hv_Distance * ratio / 1000, 5));
                 AddOutPutParam("外圆孔径", DataType.Float.ToString(), Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5));
                 AddOutPutParam("内圆孔径", DataType.Float.ToString(), Math.Round((double)hv_Radius * 2 * ratio / 1000, 5));
 
                 // The overlay text is built from semicolon-separated fields. The first field steps
                 // 100, 120, 140 for the three lines, which keeps them 20 apart with size 20 so
                 // they do not overlap.
-                AddOutPutParam("显示圆心距", DataType.String.ToString(), "100;0;green;20;同心距：" + Math.Round((double)hv_Var * ratio / 1000, 5) + "mm");
+                AddOutPutParam("显示圆心距", DataType.String.ToString(), "100;0;green;20;同心距：" + Math.Round((double)hv_Distance * ratio / 1000, 5) + "mm");
                 AddOutPutParam("显示外圆孔径", DataType.String.ToString(), "120;0;green;20;外圆孔径：" + Math.Round((double)hv_RadiusCO * 2 * ratio / 1000, 5) + "mm");
                 AddOutPutParam("显示内圆孔径", DataType.String.ToString(), "140;0;green;20;内圆孔径：" + Math.Round((double)hv_Radius * 2 * ratio / 1000, 5) + "mm");
 
@@ -305,7 +305,7 @@ namespace ZenviNo
                 PaintRgb(outerCircle, 0, 0, 255);//外圆改为蓝色
 
                 //返回的结果
-                result.circleCenterDist = hv_Var * ratio;
+                result.circleCenterDist = hv_Distance * ratio;
                 result.innerCircleRadius = hv_Radius * ratio;
                 result.outterCircleRadius = hv_RadiusCO * ratio;
             }
@@ -338,10 +338,10 @@ namespace ZenviNo
             base.DelectOutput();
             try
             {
-                HTuple hv_Var;
+                HTuple hv_Distance;
                 HObject ho_Contours, ho_ContourCirO;
-                HOperatorSet.DistancePp(intcirclerow, intcirclecol, outcirclerow, outcirclecol, out hv_Var);
-                ccircledistance = hv_Var * ratio;
+                HOperatorSet.DistancePp(intcirclerow, intcirclecol, outcirclerow, outcirclecol, out hv_Distance);
+                ccircledistance = hv_Distance * ratio;
                 BMdila = intcircleradiu * ratio * 2;
                 PGdila = outcircleradiu * ratio * 2;
                 BMPGdis = ccircledistance;
